@@ -88,7 +88,7 @@ internal sealed class BorderFrame : FrameworkElement
             foreach (var region in new Geometry[] { top, right, bottom, left })
                 context.DrawGeometry(brush, null, region);
         }
-        else if (_appearance.Look == BorderLook.Rainbow)
+        else if (_appearance.Look == BorderLook.RainbowAround)
         {
             var perimeter = 2 * (width + height);
             context.DrawGeometry(Along(new(0, 0), new(width, 0), 0, width / perimeter), null, top);

@@ -5,7 +5,7 @@ using Gates.Core;
 
 namespace Gates.Desktop;
 
-public sealed class GatesPipeClient
+public sealed class GatesPipeClient(string pipeName = "GatesScreenTime")
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private static readonly TimeSpan LocalRequestTimeout = TimeSpan.FromSeconds(20);
@@ -15,7 +15,7 @@ public sealed class GatesPipeClient
         using var requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         requestTimeout.CancelAfter(LocalRequestTimeout);
 
-        await using var pipe = new NamedPipeClientStream(".", "GatesScreenTime", PipeDirection.InOut, PipeOptions.Asynchronous);
+        await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(1500, requestTimeout.Token);
         using var timeoutRegistration = requestTimeout.Token.Register(pipe.Dispose);
         await using var writer = new StreamWriter(pipe, leaveOpen: true);

@@ -232,93 +232,6 @@ public partial class MainWindow : Window
         };
     }
 
-    private async void ThemedDashboardActionRequested(object? sender, ThemedDashboardAction request)
-    {
-        try
-        {
-            switch (request.Action)
-            {
-                case "refresh":
-                    await RefreshAsync(loadSnapshot: _response?.Snapshot is null);
-                    return;
-                case "open-checklist":
-                    await OpenChecklistAsync();
-                    return;
-                case "open-bounty-board":
-                    await OpenBountyBoardAsync();
-                    return;
-                case "open-bank":
-                    await OpenBankAsync();
-                    return;
-                case "choose-more-here":
-                    await ChooseMoreHereAsync();
-                    return;
-                case "open-your-plan-online":
-                    await OpenScreenTimeDocOnlineAsync();
-                    return;
-                case "open-settings":
-                    _ = OpenSettingsPageAsync();
-                    return;
-                case "request-parent-approval":
-                    await RequestParentApprovalAsync();
-                    return;
-                case "ask-parent-pin":
-                    await AskParentPinAsync();
-                    return;
-                case "open-ask-for-time":
-                    await OpenAskForTimeChoiceAsync();
-                    return;
-                case "save-reminder-plan":
-                    await SaveFirstRunPlanAsync();
-                    return;
-            }
-
-            var chore = FindThemedChore(_response?.Snapshot, request.ChoreId);
-            switch (request.Action)
-            {
-                case "check-chore":
-                    if (chore is not null)
-                    {
-                        await CheckChoreAsync(chore.Id, null);
-                    }
-                    return;
-                case "open-say-when":
-                    if (chore is not null)
-                    {
-                        await OpenChorePageAsync(chore, WebNavigation.SayWhenPage);
-                    }
-                    return;
-                case "open-excuse":
-                    if (chore is not null)
-                    {
-                        await OpenChorePageAsync(chore, WebNavigation.ExcusePage);
-                    }
-                    return;
-                case "open-plan" when chore is not null && _response?.Snapshot?.ReminderPlan is not null:
-                    // The same one-chore sheet the Later section offers.
-                    OpenPlan(chore);
-                    return;
-                case "own-activity":
-                    await OpenActivityPageAsync();
-                    return;
-                case "open-example":
-                    _ = OpenExamplePhotoAsync(request.ExampleScope, request.ChoreId);
-                    return;
-                case "remove-own-task":
-                    if (!string.IsNullOrEmpty(request.ChoreId))
-                    {
-                        await RemoveOwnTaskAsync(request.ChoreId, null);
-                    }
-                    return;
-            }
-        }
-        catch (Exception error)
-        {
-            DesktopLog.Error(nameof(MainWindow), "Dashboard action failed", error);
-            await RefreshAsync(loadSnapshot: false);
-        }
-    }
-
     private static ChoreOccurrence? FindThemedChore(DashboardSnapshot? snapshot, string? id) =>
         id is null ? null : snapshot!.Chores.FirstOrDefault(chore => string.Equals(chore.Id, id, StringComparison.Ordinal));
 
@@ -353,8 +266,8 @@ public partial class MainWindow : Window
     {
         var (background, border, color) = band.Tone switch
         {
-            BandTone.On => ("TealSoft", (string?)null, "Teal"),
-            BandTone.Restart => ("AmberSoft", (string?)null, "Amber"),
+            BandTone.Open => ("TealSoft", (string?)null, "Teal"),
+            BandTone.Counting => ("AmberSoft", (string?)null, "Amber"),
             _ => ("Soft", "Rule", "Muted")
         };
         ScreenTimeSummary.Background = Paint(background);
@@ -369,7 +282,7 @@ public partial class MainWindow : Window
         BandDetail.Visibility = string.IsNullOrEmpty(band.Detail) ? Visibility.Collapsed : Visibility.Visible;
 
         SessionText.Text = band.Count ?? "";
-        SessionText.Foreground = Paint(band.Tone == BandTone.Off ? "Ink" : color);
+        SessionText.Foreground = Paint(band.Tone == BandTone.Held ? "Ink" : color);
         SessionText.Visibility = band.Count is null ? Visibility.Collapsed : Visibility.Visible;
         LeftInText.Text = band.CountCaption ?? "";
         LeftInText.Visibility = band.Count is null ? Visibility.Collapsed : Visibility.Visible;
@@ -389,7 +302,7 @@ public partial class MainWindow : Window
         // The OFF band itself says "protection off", so this line must not add a
         // second credit for the same state; every other mode keeps its credit.
         var protectionOffInBand = _band?.SaysProtectionOff == true ||
-                                  response.ProtectionMode is ProtectionMode.Off or ProtectionMode.Grace or ProtectionMode.Unknown;
+                                  response.ProtectionMode is ProtectionMode.ScreenTimeOff or ProtectionMode.FailedOpen or ProtectionMode.Unknown;
         var line = protectionOffInBand
             ? ""
             : GatesCopy.StatusLine(response.LastSyncedAt, DateTimeOffset.UtcNow, response.ProtectionMode,

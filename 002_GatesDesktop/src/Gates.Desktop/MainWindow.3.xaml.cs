@@ -35,10 +35,12 @@ public partial class MainWindow : Window
         await CheckChoreActionAsync(choreId);
     }
 
-    private async Task OpenChecklistAsync(string? choreId, Uri? page, string? title)
+    private async Task OpenChecklistAsync(string? choreId = null, Uri? page = null, string? title = null)
     {
         ShowDashboard();
         CloseEmbeddedPage();
+        // Close a passive notice before the page takes the foreground; a notice the person is acting on stays.
+        if (!NotifyNeedsAction(false)) CloseNotifyWindow();
         DesktopUsage.Record("pc.checklist.open");
         var response = _response;
         var view = new ChecklistView

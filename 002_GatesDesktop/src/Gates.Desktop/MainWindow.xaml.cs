@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         _indicators.ChecklistRequested += async (_, _) => await OpenChecklistAsync();
         _indicators.ChoreChecked += (_, choreId) => _reminderNotifications.SuppressChore(choreId);
         _indicators.NotifyParentRequested += (_, cluster) =>
-            OpenNotifyParent(NotifyParentFrom.Tile, _lastForeground, cluster);
+            OpenNotifyParent(NotifyParentFrom.WhileOpen, _lastForeground, cluster);
         _timerHidden = TimerPreferences.Hidden();
         _indicators.SetTimerHidden(_timerHidden);
         ShowTimerBox.IsChecked = !_timerHidden;
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         OwnPlanPage.SettingsRequested += (_, _) => OpenSettings();
         OwnPlanPage.FeedbackRequested += (_, _) => ShowBugReport("dashboard");
         // The themed page renders once its renderer is ready.
-        ThemedDashboard.ActionRequested += ThemedDashboardActionRequested;
+        ThemedDashboard.ActionRequested += (_, request) => HandleThemedDashboardAction(request);
         ThemedDashboard.RendererReady += (_, _) =>
         {
             if (_response?.Snapshot is { } shownSnapshot)
@@ -308,9 +308,9 @@ public partial class MainWindow : Window
         if (_restartWatcherUnavailable)
             UpdateText.Text += " Restart Time Gates after the update completes.";
         InstallUpdateButton.Content = GatesCopy.UpdateNow;
-        InstallUpdateButton.Visibility = update.Phase == WindowsUpdatePhase.Ready ? Visibility.Visible : Visibility.Collapsed;
+        InstallUpdateButton.Visibility = update.Phase == WindowsUpdatePhase.ReadyForInstall ? Visibility.Visible : Visibility.Collapsed;
         // Arm the watcher once per notice, not on every refresh.
-        if (_armedUpdateBuild != update.BuildId && update.Phase is WindowsUpdatePhase.Downloading or WindowsUpdatePhase.Ready)
+        if (_armedUpdateBuild != update.BuildId && update.Phase is WindowsUpdatePhase.Downloading or WindowsUpdatePhase.ReadyForInstall)
         {
             _restartWatcherUnavailable = false;
             try
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
                 UpdateText.Text += " Restart Time Gates after the update completes.";
             }
         }
-        if (_notifiedUpdateBuild != update.BuildId && update.Phase == WindowsUpdatePhase.Ready)
+        if (_notifiedUpdateBuild != update.BuildId && update.Phase == WindowsUpdatePhase.ReadyForInstall)
         {
             _tray.BalloonTipTitle = GatesCopy.UpdateReadyTitle;
             _tray.BalloonTipText = GatesCopy.UpdateBanner(update, now);
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
     {
         _protectionMode = response.ProtectionMode;
         TestingButton.Visibility = response.ProtectionMode == ProtectionMode.ResetRequired ? Visibility.Collapsed : Visibility.Visible;
-        bool on = response.ProtectionMode == ProtectionMode.Paused;
+        bool on = response.ProtectionMode == ProtectionMode.TestingDisabled;
         TestingButton.Content = on ? GatesCopy.PcTurnOnNow : GatesCopy.PcControl;
         TestingButton.ToolTip = on ? null : GatesCopy.PcControlHint;
     }

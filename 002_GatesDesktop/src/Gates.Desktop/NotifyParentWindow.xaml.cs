@@ -93,7 +93,6 @@ public partial class NotifyParentWindow : Window
 
         foreach (var reason in NotifyParentAsk.OfferedReasons)
         {
-            if (from == NotifyParentFrom.ChoreGate && reason == NotifyReason.OverBudget) continue;
             BecauseChoices.Children.Add(Chip(GatesCopy.ReasonWords(reason), _reasons, reason, exclusive: false));
         }
         BecauseRow.Visibility = _night ? Visibility.Collapsed : Visibility.Visible;
@@ -222,7 +221,7 @@ public partial class NotifyParentWindow : Window
         {
             var response = await _pipe.SendAsync(new
             {
-                type = "notifyParent",
+                command = "notifyParent",
                 requestId = _requestId,
                 minutes = ask.Minutes,
                 reasons = ask.Reasons.Select(NotifyParentAsk.ReasonKey).ToArray(),
@@ -265,7 +264,7 @@ public partial class NotifyParentWindow : Window
 
     private async Task<Uri> CreatePlanSignInAsync()
     {
-        var response = await _pipe.SendAsync(new { type = "webSignIn" });
+        var response = await _pipe.SendAsync(new { command = "webSignIn" });
         if (!response.Ok || response.WebSignInUrl is null)
             throw new InvalidOperationException(response.Error ?? "Your schedule could not open. Try again.");
         return new Uri(response.WebSignInUrl);
@@ -273,7 +272,7 @@ public partial class NotifyParentWindow : Window
 
     private async Task RefreshPlanAsync()
     {
-        var response = await _pipe.SendAsync(new { type = "refresh" });
+        var response = await _pipe.SendAsync(new { command = "refresh" });
         if (!response.Ok)
             throw new InvalidOperationException(response.Error ?? "Your schedule could not refresh.");
     }

@@ -149,7 +149,7 @@ public partial class OverlayWindow : Window
         var zone = window is null ? null : GatesCopy.ZoneName(window);
         var timeZone = snapshot?.Policy.TimeZoneIdentifier;
         var hasDecision = decision is not null;
-        var chores = decision?.Reason == GateReason.OutsideHours;
+        var chores = decision?.Reason == GateReason.Chores;
         var checklist = chores && decision!.Scope == "device";
         _deviceGate = decision?.Scope == "device";
         _chore = !chores || snapshot is null
@@ -180,26 +180,26 @@ public partial class OverlayWindow : Window
         ExcuseStatusText.Visibility = ExcuseStatusText.Text.Length == 0
             ? Visibility.Collapsed : Visibility.Visible;
         ExcuseButton.Visibility = chores && _chore is { IsOutstanding: true }
-            && excuse?.State != ExcuseRequestState.Waiting
+            && excuse?.State != ExcuseRequestState.Pending
             ? Visibility.Visible : Visibility.Collapsed;
         NoteButton.Visibility = chores && snapshot?.Policy.DontBlock != true
             ? Visibility.Visible : Visibility.Collapsed;
         var opensAt = decision?.OpensAt is { } opens && snapshot is not null && timeZone is not null
             ? GatesCopy.OpeningClock(opens, snapshot.ServerTime, timeZone) : null;
-        var closedUntil = decision?.Opening is { State: UnlockState.Waiting } opening && timeZone is not null
+        var closedUntil = decision?.Opening is { State: UnlockState.OpensAt } opening && timeZone is not null
             ? GatesCopy.Opening(opening, timeZone) : opensAt;
         if (!afterTick)
             TitleText.Text = decision?.Scope == "windows" ? GatesCopy.WindowsTimeUsedUp
                 : decision?.Reason switch
                 {
-                    GateReason.OutsideHours => _headline switch
+                    GateReason.Chores => _headline switch
                     {
                         ChoreHeadline.Checking => GatesCopy.CheckingTitle,
                         ChoreHeadline.CannotCheck => GatesCopy.CannotCheckTitle,
                         _ => GatesCopy.ChoreHoldTitle,
                     },
-                    GateReason.WebsiteBlocked => GatesCopy.WebsiteBlockedTitle,
-                    GateReason.DeviceClosed => closedUntil is null
+                    GateReason.Website => GatesCopy.WebsiteBlockedTitle,
+                    GateReason.DeviceLocked => closedUntil is null
                         ? GatesCopy.ClosedWholeDeviceNoOpening
                         : GatesCopy.ClosedWholeDevice(closedUntil),
                     _ => closedUntil is null
@@ -242,23 +242,23 @@ public partial class OverlayWindow : Window
         ActionButton.Visibility = !chores && decision?.CanSnooze == true
             ? Visibility.Visible : Visibility.Collapsed;
         var existingRequest = snapshot?.CurrentRequest();
-        var requestAlreadySent = existingRequest is { State: AccessRequestState.Waiting }
+        var requestAlreadySent = existingRequest is { State: AccessRequestState.Pending }
             && snapshot is not null && snapshot.ServerTime < existingRequest.ExpiresAt;
         NotifyParentButton.Visibility = chores || (snapshot?.Policy.DontBlock == true
-            && decision?.Reason != GateReason.DeviceClosed) || requestAlreadySent
-            || decision?.Reason == GateReason.WebsiteBlocked
+            && decision?.Reason != GateReason.DeviceLocked) || requestAlreadySent
+            || decision?.Reason == GateReason.Website
             ? Visibility.Collapsed : Visibility.Visible;
         HelperText.Text = chores ? "" : SnoozeHelper(snapshot, decision, zone);
         HelperText.Visibility = HelperText.Text.Length == 0
             ? Visibility.Collapsed : Visibility.Visible;
-        StuckButton.Visibility = snapshot?.Policy.DontBlock == true && decision?.Reason != GateReason.DeviceClosed
+        StuckButton.Visibility = snapshot?.Policy.DontBlock == true && decision?.Reason != GateReason.DeviceLocked
             ? Visibility.Collapsed : Visibility.Visible;
         UpdatePanel.Visibility = response.Update is null ? Visibility.Collapsed : Visibility.Visible;
         UpdatePanel.Width = Card.Width;
         if (response.Update is { } notice)
         {
             UpdateText.Text = GatesCopy.UpdateBanner(notice, DateTimeOffset.UtcNow);
-            InstallUpdateButton.Visibility = notice.Phase == WindowsUpdatePhase.Ready
+            InstallUpdateButton.Visibility = notice.Phase == WindowsUpdatePhase.ReadyForInstall
                 ? Visibility.Visible : Visibility.Collapsed;
         }
         RenderNeedsUpdate(response, chores, checklist);
@@ -280,7 +280,7 @@ public partial class OverlayWindow : Window
             needed, response.Update, DateTimeOffset.UtcNow);
         NeededUpdateButton.Content = GatesCopy.UpdateNow;
         NeededUpdateButton.IsEnabled = response.Update is null
-            || response.Update.Phase != WindowsUpdatePhase.Working;
+            || response.Update.Phase != WindowsUpdatePhase.Downloading;
 
         UpdatePanel.Visibility = Visibility.Collapsed;
         ActionButton.Visibility = NotifyParentButton.Visibility = HelperText.Visibility =
@@ -294,7 +294,7 @@ public partial class OverlayWindow : Window
     {
         var window = snapshot?.Current.Window;
         if (window is null || snapshot!.Policy.DontBlock
-            || decision?.Reason == GateReason.WebsiteBlocked) return "";
+            || decision?.Reason == GateReason.Website) return "";
         if (decision?.CanSnooze == true) return Vocabulary.T("snooze.explain");
         return !window.SnoozeAllowed
                && SnoozeRules.Opportunity(
@@ -315,7 +315,7 @@ public partial class OverlayWindow : Window
             ShowOverdue(snapshot);
             OpenAreText.Visibility = Visibility.Collapsed;
         }
-        else if (decision?.Reason == GateReason.WebsiteBlocked)
+        else if (decision?.Reason == GateReason.Website)
         {
             BodyText.Text = GatesCopy.WebsiteBlockedBody;
             OpenAreText.Visibility = Visibility.Collapsed;
@@ -350,7 +350,7 @@ public partial class OverlayWindow : Window
                 : GatesCopy.OpenGroups(openNow.Prepend("essentials"));
             BodyText.Text = decision?.Scope == "windows"
                 ? GatesCopy.WindowsTimeUsedUp + " " + openText
-                : decision?.Reason == GateReason.SpentToday
+                : decision?.Reason == GateReason.GroupBudget
                     ? GatesCopy.SpentToday(cluster) + ". " + openText
                     : openText;
         }
@@ -415,7 +415,7 @@ public partial class OverlayWindow : Window
         if (chore is { NeedsPhoto: false })
         {
             ChoreDoneButton.Content = DashboardRows.IconText("CheckIcon",
-                GatesCopy.ChoreDoneButton, "DarkPaper");
+                GatesCopy.ChoreDoneButton, "DarkPaper", 18, 16);
             System.Windows.Automation.AutomationProperties.SetName(
                 ChoreDoneButton, GatesCopy.ChoreCheckButton + ": " + chore.Title);
             ChoreDoneButton.IsEnabled = !_checkingChore;
@@ -564,7 +564,7 @@ public partial class OverlayWindow : Window
             WhyText.Text = "";
             return;
         }
-        if (decision?.Reason == GateReason.OutsideHours && _chore is { } chore)
+        if (decision?.Reason == GateReason.Chores && _chore is { } chore)
         {
             WhyText.Text = GatesCopy.GateChoreWhy(
                 zone ?? "", chore.Title,
@@ -597,7 +597,7 @@ public partial class OverlayWindow : Window
         string? zone = null;
         var window = snapshot?.Current.Window;
         if (window is not null && !window.SnoozeAllowed) zone = GatesCopy.ZoneName(window);
-        var waiting = request is { State: AccessRequestState.Waiting }
+        var waiting = request is { State: AccessRequestState.Pending }
             && snapshot is not null
             && snapshot.ServerTime < request.ExpiresAt;
         RequestText.Text = chores || request is null || snapshot is null ? ""
@@ -607,7 +607,7 @@ public partial class OverlayWindow : Window
                 : GatesCopy.RequestStatus(request, snapshot.ServerTime,
                     decision?.CanSnooze ?? false, zone);
         RequestText.FontWeight = request?.State is AccessRequestState.Approved
-            or AccessRequestState.DeniedUntil or AccessRequestState.Delayed
+            or AccessRequestState.Declined
             ? FontWeights.Bold : FontWeights.Normal;
         RequestText.Foreground = (Brush)Application.Current.Resources[
             request?.State == AccessRequestState.Approved && decision?.CanSnooze == true

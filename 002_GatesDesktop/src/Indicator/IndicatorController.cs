@@ -275,7 +275,7 @@ public sealed class IndicatorController(
         var lockedStretch = !approved && !remindersOnly && !snoozed && choreCountdown == null &&
             snapshot.Policy.Windows.FirstOrDefault(window =>
                 window.Start == countdown.ClosesAt) is
-                { GrantKind: GrantKind.Extra, GrantPhase: GrantPhase.Device } nextWindow
+                { GrantKind: GrantKind.PauseAll, GrantPhase: GrantPhase.Effect } nextWindow
             && nextWindow.DeviceLocked;
         _countPrefix.Text = lockedStretch ? GatesCopy.PillPrefix(true, false) : "";
         _countPrefix.Visibility = lockedStretch ? Visibility.Visible : Visibility.Collapsed;
@@ -989,7 +989,7 @@ public sealed class IndicatorController(
         EndPreview();
         _border ??= CreateBorder();
         var visual = _appearance!.IsPill || _appearance.IsOff
-            ? new BorderAppearance(BorderLook.Toon, true) : _appearance;
+            ? new BorderAppearance(BorderLook.RainbowAround, true) : _appearance;
         _compositionPreview = true;
         if (!ShowBorderRenderer(8, visual, true)) { EndPreview(); return false; }
         _previewTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
@@ -1383,7 +1383,7 @@ public sealed class IndicatorController(
         _action.IsEnabled = false;
         try
         {
-            var response = await pipe.SendAsync(new { type = "snooze" });
+            var response = await pipe.SendAsync(new { command = "snooze" });
             _message.Text = response.Ok ? GatesCopy.Snoozed : response.Error;
         }
         catch (Exception error)
@@ -1406,7 +1406,7 @@ public sealed class IndicatorController(
         SetDonesEnabled(false);
         try
         {
-            var response = await pipe.SendAsync(new { type = "checkChore", choreId });
+            var response = await pipe.SendAsync(new { command = "checkChore", choreId });
             if (!response.Ok)
             {
                 _message.Text = response.Error ?? GatesCopy.ChoreOffline;

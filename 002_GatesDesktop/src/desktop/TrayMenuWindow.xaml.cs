@@ -78,12 +78,12 @@ public partial class TrayMenuWindow : Window
     {
         RenderNeedsUpdate(response);
         var install = GatesCopy.UpdateRow(response.Update, response.UpdateCheck, DateTimeOffset.UtcNow);
-        UpdateText.Text = install.Text;
-        AutomationProperties.SetName(UpdateRow, install.Text);
-        UpdateRow.IsEnabled = install.Enabled;
-        UpdateText.FontWeight = install.Offered ? FontWeights.SemiBold : FontWeights.Normal;
-        UpdateText.Foreground = Paint(install.Offered ? "Teal" : "Ink");
-        _updateInstalls = install.Offered;
+        UpdateText.Text = install.Title;
+        AutomationProperties.SetName(UpdateRow, install.Title);
+        UpdateRow.IsEnabled = install.Actionable;
+        UpdateText.FontWeight = install.Persistent ? FontWeights.SemiBold : FontWeights.Normal;
+        UpdateText.Foreground = Paint(install.Persistent ? "Teal" : "Ink");
+        _updateInstalls = install.Persistent;
         var settingUp = response.ProtectionMode == ProtectionMode.NotConfigured;
         StatusText.Text = GatesCopy.StatusLine(
             response.LastSyncedAt,
@@ -205,8 +205,8 @@ public partial class TrayMenuWindow : Window
         var band = StatusBands.For(snapshot, response.ProtectionMode, response.FailedOpenReason, response.PasswordOff);
         var (tint, track) = band.Tone switch
         {
-            BandTone.Good => ("Teal", "TealSoft"),
-            BandTone.Warning => ("Amber", "AmberTrack"),
+            BandTone.Open => ("Teal", "TealSoft"),
+            BandTone.Counting => ("Amber", "AmberTrack"),
             _ => ("Muted", "Soft"),
         };
         Tint(tint, track);
@@ -413,7 +413,7 @@ public partial class TrayMenuWindow : Window
         NeededStateText.Text = GatesCopy.NeededTrayState(response.Update, DateTimeOffset.UtcNow);
         NeededHowText.Text = GatesCopy.NeededHow;
         NeededUpdateButton.Content = GatesCopy.UpdateNow;
-        NeededUpdateButton.IsEnabled = response.Update?.Phase != WindowsUpdatePhase.Restart;
+        NeededUpdateButton.IsEnabled = response.Update?.Phase != WindowsUpdatePhase.Downloading;
         NeededVersionText.Text = GatesCopy.VersionLine(BuildIdentity.Version, BuildIdentity.BuildID);
     }
 

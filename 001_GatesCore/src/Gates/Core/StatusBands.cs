@@ -87,7 +87,7 @@ public static class StatusBands
         var open = window.Postures
             .Where(item => item.Value.IsOpen && !AppGroups.IsAlwaysOpen(item.Key) && !AppGroups.IsAlwaysShut(item.Key) && !Groups.IsRetired(item.Key))
             .OrderBy(item => Order(item.Key)).ToArray();
-        var open2 = open.Where(item => item.Value.EngagedByChoreId is not null).Select(item => item.Key).ToArray();
+        var open2 = open.Where(item => item.Value.IsCounted).Select(item => item.Key).ToArray();
         var closed = open.Select(item => item.Key).Except(open2).ToArray();
 
         var notice = WarningLadder.ScheduledNoticeAt(snapshot.Policy, snapshot.Current, mode);

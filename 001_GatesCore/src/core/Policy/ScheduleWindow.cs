@@ -24,5 +24,5 @@ public sealed record ScheduleWindow(
     public IReadOnlyDictionary<string, Posture>? UnderlyingPostures { get; init; }
     public GateMode GateMode { get; init; }
     public bool SimpleAccessClosed { get; init; }
-    public IReadOnlyList<string> ChoreWillHold { get; init; }
+    public IReadOnlyList<string>? ChoreWillHold { get; init; }
 }

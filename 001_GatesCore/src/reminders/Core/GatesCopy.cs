@@ -372,7 +372,7 @@ public static class GatesCopy
     /// The Windows row in Settings: "Check for updates" until a notice is on offer or on its way.
     public static (string Title, bool Actionable, bool Persistent) UpdateRow(WindowsUpdateNotice? notice, WindowsUpdateCheck? check, DateTimeOffset now)
     {
-        if (notice?.Phase == WindowsUpdatePhase.Ready) return (UpdateNow, true, true);
+        if (notice?.Phase == WindowsUpdatePhase.ReadyForInstall) return (UpdateNow, true, true);
         if (notice?.Phase == WindowsUpdatePhase.Installing) return (InstallingUpdate, false, false);
         return check?.Checking == true
             ? (CheckingForUpdates, false, false)
@@ -797,7 +797,7 @@ public static class GatesCopy
     public static string UpdateBanner(WindowsUpdateNotice update, DateTimeOffset now) => update.Phase switch
     {
         WindowsUpdatePhase.Installing => InstallingUpdate,
-        WindowsUpdatePhase.Failed => update.Message ?? Text("updates.failedRetry"),
+        WindowsUpdatePhase.RetryScheduled => update.Message ?? Text("updates.failedRetry"),
         _ => Format("updates.ready", ("build", update.BuildId),
             ("duration", Duration(update.InstallAt - now < TimeSpan.Zero ? TimeSpan.Zero : update.InstallAt - now))),
     };
@@ -829,8 +829,8 @@ public static class GatesCopy
 
     public static string NeededUpdater(WindowsUpdateNotice? notice, DateTimeOffset now) => notice?.Phase switch
     {
-        WindowsUpdatePhase.Ready or WindowsUpdatePhase.Installing => UpdateBanner(notice, now),
-        WindowsUpdatePhase.Failed => Format("updates.needed.pcFailed", ("time", LocalClock(notice.InstallAt, null)),
+        WindowsUpdatePhase.ReadyForInstall or WindowsUpdatePhase.Installing => UpdateBanner(notice, now),
+        WindowsUpdatePhase.RetryScheduled => Format("updates.needed.pcFailed", ("time", LocalClock(notice.InstallAt, null)),
             ("duration", Duration(UntilRounded(notice.InstallAt, now)))),
         _ => Text("updates.needed.pcLooking"),
     };
@@ -838,15 +838,15 @@ public static class GatesCopy
     /// What the tray knows about an update.
     public static string NeededTrayState(WindowsUpdateNotice? notice, DateTimeOffset now) => notice?.Phase switch
     {
-        WindowsUpdatePhase.Ready => Format("updates.needed.trayReady", ("build", notice.BuildId), ("duration", Duration(UntilRounded(notice.InstallAt, now)))),
+        WindowsUpdatePhase.ReadyForInstall => Format("updates.needed.trayReady", ("build", notice.BuildId), ("duration", Duration(UntilRounded(notice.InstallAt, now)))),
         WindowsUpdatePhase.Installing => InstallingUpdate,
-        WindowsUpdatePhase.Failed => Format("updates.needed.trayState", ("duration", Duration(UntilRounded(notice.InstallAt, now)))),
+        WindowsUpdatePhase.RetryScheduled => Format("updates.needed.trayState", ("duration", Duration(UntilRounded(notice.InstallAt, now)))),
         _ => Text("updates.needed.pcLooking"),
     };
 
     /// What a recommended shortfall adds to the ordinary tray lines. Never while an update is on offer.
     public static string RecommendedSuffix(ClientUpdate? update, WindowsUpdateNotice? notice) =>
-        update?.State == ClientUpdateState.BelowRecommended && notice is null
+        update?.State == ClientUpdateState.Behind && notice is null
             ? " · " + Format("updates.recommendedSuffix", ("recommended", update.Recommended!))
             : "";
 

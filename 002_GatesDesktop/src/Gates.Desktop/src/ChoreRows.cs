@@ -59,7 +59,7 @@ static class ChoreRows {
                         ? GatesCopy.ChoreLateReceipt(chore, DateTimeOffset.UtcNow, timeZone)
                         : gate && chore?.AwaitingLook == true && chore.DoneAt is { } lookedAt
                             ? GatesCopy.PhotoWaiting(lookedAt, timeZone)
-                            : chore?.State == ChoreState.Overdue && chore.IsOverdue(DateTimeOffset.UtcNow)
+                            : chore?.State == ChoreState.Pending && chore.IsOverdue(DateTimeOffset.UtcNow)
                                 ? GatesCopy.ChoreWhen(chore, DateTimeOffset.UtcNow, timeZone)
                                 : chore is { IsOutstanding: true }
                                     ? GatesCopy.ChoreDueBefore(GatesCopy.ZoneName(chore.Zone)) + " · " + GatesCopy.ChoreDue(chore.DueAt, timeZone)

@@ -20,13 +20,13 @@ internal static class DashboardRows
         string when,
         ChoreRowLook look,
         ChoreRowActions actions,
-        bool first)
+        bool top)
     {
         FrameworkElement row = look.Holding && !look.Narrow ? HoldingRow(chore, snapshot, when, look, actions)
             : look.Narrow ? NarrowRow(chore, snapshot, when, look, actions)
             : StandardRow(chore, snapshot, when, look, actions);
 
-        if (first)
+        if (top)
         {
             return row;
         }
@@ -306,7 +306,7 @@ internal static class DashboardRows
 
     // An excused chore stops being a task: a receipt in its place, with the time it was
     // answered when there is one.
-    public static UIElement Excused(ChoreOccurrence chore, DashboardSnapshot snapshot, bool first)
+    public static UIElement Excused(ChoreOccurrence chore, DashboardSnapshot snapshot, bool top)
     {
         StackPanel line = new() { Orientation = Orientation.Horizontal };
         line.Children.Add(Icon("CheckIcon", "Teal", 16));
@@ -329,7 +329,7 @@ internal static class DashboardRows
             BorderBrush = Paint("Rule"),
             BorderThickness = new Thickness(0, 1, 0, 0),
             Padding = new Thickness(0, 10, 0, 0),
-            Margin = new Thickness(0, first ? 12 : 8, 0, 0),
+            Margin = new Thickness(0, top ? 12 : 8, 0, 0),
             Child = line,
         };
         return marked;
@@ -337,12 +337,12 @@ internal static class DashboardRows
 
     // A page's row: its icon and text, and at the edge an external or chevron mark unless
     // the page is narrow.
-    public static UIElement PageRow(string icon, string text, bool external, bool narrow)
+    public static UIElement PageRow(string icon, string text, bool followsRoute, bool narrow)
     {
         DockPanel row = new() { LastChildFill = true };
         if (!narrow)
         {
-            Path mark = Icon(external ? "ExternalIcon" : "ChevronRightIcon", "Muted", 14);
+            Path mark = Icon(followsRoute ? "ExternalIcon" : "ChevronRightIcon", "Muted", 14);
             DockPanel.SetDock(mark, Dock.Right);
             row.Children.Add(mark);
         }

@@ -225,8 +225,8 @@ public partial class MainWindow : Window
         {
             var response = await _pipe.SendAsync(new
             {
-                action = "reminderPlan",
-                usual = plan.StartMinutes,
+                command = "reminderPlan",
+                startMinutes = plan.StartMinutes,
                 chores = plan.Chores,
             });
             if (!response.Ok)
@@ -484,7 +484,7 @@ public partial class MainWindow : Window
             ActionStatusText.Text = "Time Gates could not open that page. Ask a parent.";
             return Task.CompletedTask;
         }
-        return OpenChecklistAsync(chore.Id, uri, focusKey: null);
+        return OpenChecklistAsync(chore.Id, uri, title: null);
     }
 
     private async Task UpdateChorePhotoAsync(ChorePhotoView? photo)
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
             {
                 response = await _pipe.SendAsync(new
                 {
-                    action = "chorePhoto",
+                    command = "chorePhoto",
                     choreId = photo.Id,
                 });
             }
@@ -578,7 +578,7 @@ public partial class MainWindow : Window
                 {
                     var response = await _pipe.SendAsync(new
                     {
-                        action = "addOwnTask",
+                        command = "addOwnTask",
                         id = task.Id,
                         title = task.Title,
                         dueTime = task.DueTime,
@@ -614,7 +614,7 @@ public partial class MainWindow : Window
         {
             var response = await _pipe.SendAsync(new
             {
-                action = "archiveOwnTask",
+                command = "archiveOwnTask",
                 id = choreId,
                 requestId = Guid.NewGuid().ToString("N"),
             });

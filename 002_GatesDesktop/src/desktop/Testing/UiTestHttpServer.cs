@@ -15,7 +15,10 @@ public sealed class UiTestHttpServer : IAsyncDisposable
 {
     public const int Port = 47836;
     public const string TestingToken = "YOUR_TESTING_TOKEN";
-    private static readonly IPAddress AllowedClient = IPAddress.Parse("192.168.122.64");
+    // The approved workspace; the test network is its /24. A test points it at a loopback address.
+    public const string ClientSetting = "GATES_UI_TEST_CLIENT";
+    internal static IPAddress AllowedClient =>
+        IPAddress.Parse(Environment.GetEnvironmentVariable(ClientSetting) ?? "192.168.122.64");
     private readonly string mailbox;
     private readonly string sessionId;
     private readonly IPAddress localAddress;
@@ -47,15 +50,16 @@ public sealed class UiTestHttpServer : IAsyncDisposable
         }
 
         var bytes = localAddress.GetAddressBytes();
+        var network = AllowedClient.GetAddressBytes();
         if (localAddress.AddressFamily != AddressFamily.InterNetwork ||
-            bytes[0] != 192 ||
-            bytes[1] != 168 ||
-            bytes[2] != 122 ||
+            bytes[0] != network[0] ||
+            bytes[1] != network[1] ||
+            bytes[2] != network[2] ||
             bytes[3] is 0 or 255 ||
             localAddress.Equals(AllowedClient))
         {
             throw new ArgumentException(
-                "Bind only to this Windows VM's explicit 192.168.122.x address.");
+                $"Bind only to this Windows VM's explicit {network[0]}.{network[1]}.{network[2]}.x address.");
         }
 
         this.mailbox = Path.GetFullPath(mailbox);
@@ -133,7 +137,15 @@ public sealed class UiTestHttpServer : IAsyncDisposable
         }
 
         Stop();
-        await running.ConfigureAwait(false);
+        try
+        {
+            await running.ConfigureAwait(false);
+        }
+        catch (Exception exception) when (
+            exception is OperationCanceledException or SocketException or ObjectDisposedException)
+        {
+        }
+
         Task[] activeWorkers;
         lock (workers)
         {

@@ -106,7 +106,7 @@ public sealed record CompiledPolicy(
             return null;
         var pool = Pool(group);
         var limit = DayLimits.GetValueOrDefault(window.DateKey)?.GetValueOrDefault(pool);
-        if (limit is null) return 0;
+        if (limit is null) return null;
         return limit.NoLimit
             ? null // cadence held past the planning horizon
             : Math.Max(0, limit.Total - (usedToday?.GetValueOrDefault(pool) ?? 0));

@@ -103,12 +103,7 @@ public sealed record DashboardSnapshot(
         {
             if (window?.PolicyGateReason is not GateReason.Chores || window.UnderlyingPostures is not { } underlying) return window;
             lifted = true;
-            var opened = window with { Postures = underlying };
-            opened.ShutClusters = [.. underlying.Where(item => !item.Value.IsOpen).Select(item => item.Key)];
-            opened.PolicyGateReason = null;
-            opened.GateMode = GateMode.Apps;
-            opened.ChoreWillHold = null;
-            return opened;
+            return window with { Postures = underlying, ShutClusters = [.. underlying.Where(item => !item.Value.IsOpen).Select(item => item.Key)], PolicyGateReason = null, GateMode = GateMode.Apps, ChoreWillHold = null };
         }).ToArray();
         return lifted ? this with { Policy = Policy with { Windows = windows } } : this;
     }

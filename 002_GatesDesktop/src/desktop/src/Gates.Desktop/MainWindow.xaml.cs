@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     private bool _serviceUnavailable;
     private bool _pairingStarted;
     private bool _usingWebsiteCode;
-    private (string, DateTimeOffset)? _parentSignInSeen;
+    private (string PairingId, DateTimeOffset FirstSeen)? _parentSignInSeen;
     private bool _stoppingParentSignIn;
     private Uri? _pairingLink;
     private string? _armedUpdateBuild;
@@ -130,23 +130,6 @@ public partial class MainWindow : Window
             case "plan": await OpenChecklistAsync(null, WebNavigation.PlanPage, "Schedule"); break;
             case "events-calendar": await OpenChecklistAsync(null, WebNavigation.CalendarPage, "Calendar"); break;
         }
-    }
-
-    private async Task OpenChecklistAsync(string? choreId = null, Uri? page = null, string? title = null)
-    {
-        CloseEmbeddedPage();
-        var view = new ChecklistView(_supervisor.DataUrl, _pairingId, choreId, page, title, _accountSession);
-        _embeddedPage = view;
-        view.PageChanged += EmbeddedPageChanged;
-        EmbeddedPageHost.Content = view;
-        await Task.Yield();
-        if (_embeddedPage != view) return;
-        view.Focus();
-        // Close a passive notice before the page takes the foreground; a notice the person is acting on stays.
-        if (!NotifyNeedsAction(false)) CloseNotifyWindow();
-        EmbeddedPagePanel.Visibility = Visibility.Visible;
-        Dashboard.IsEnabled = false;
-        ThemedDashboard.IsEnabled = false;
     }
 
     private void EmbeddedPageChanged(object? sender, Uri destination)

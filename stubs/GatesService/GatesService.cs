@@ -1,0 +1,283 @@
+using System.IO.Pipes;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Gates.Core;
+
+namespace Gates.Stubs;
+
+/// <summary>
+/// The stand-in for the Time Gates service (see Program.cs). Its state is the file's LocalResponse;
+/// the snapshot in it is held as the core's <see cref="DashboardSnapshot"/>, its clock is the
+/// snapshot's <c>serverTime</c>, and the decision is always worked out, never read from the file.
+/// What a message changes lives in memory until the file is written again.
+/// </summary>
+public sealed class GatesService(string statePath, string pipeName = GatesService.PipeName)
+{
+    public const string PipeName = "GatesScreenTime";
+
+    /// <summary>How long a parent has to answer an ask here; the family server decides for real.</summary>
+    private static readonly TimeSpan AskLasts = TimeSpan.FromMinutes(30);
+
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    private readonly string _statePath = Path.GetFullPath(statePath);
+    private readonly object _lock = new();
+    private readonly List<LogEntry> _log = [];
+    private JsonObject _state = new();
+    private DashboardSnapshot? _snapshot;
+    private DateTime _stateWritten;
+
+    public async Task RunAsync(CancellationToken cancellationToken)
+    {
+        Log(LogSeverity.Information, $"Serving the pipe {pipeName} from {_statePath}");
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            try
+            {
+                await pipe.WaitForConnectionAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                await pipe.DisposeAsync();
+                break;
+            }
+            _ = ServeAsync(pipe);
+        }
+    }
+
+    private async Task ServeAsync(NamedPipeServerStream pipe)
+    {
+        await using (pipe)
+        {
+            try
+            {
+                using var reader = new StreamReader(pipe, leaveOpen: true);
+                await using var writer = new StreamWriter(pipe, leaveOpen: true);
+                if (await reader.ReadLineAsync() is not { } line) return;
+                string answer;
+                lock (_lock) answer = Answer(line).ToJsonString(Json);
+                await writer.WriteLineAsync(answer);
+                await writer.FlushAsync();
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+
+    private JsonObject Answer(string line)
+    {
+        try
+        {
+            Reload();
+            var request = JsonNode.Parse(line) as JsonObject ?? throw new JsonException("A request is one JSON object");
+            var command = Field<string>(request, "command");
+            Log(LogSeverity.Information, "command " + command);
+            if (command is "checkChore" or "snooze" or "safetyRelease" or "notifyParent" or "reminderPlan" or "allowedApps"
+                && _snapshot is null)
+            {
+                return Failed("This PC is not paired.");
+            }
+            return command switch
+            {
+                "snapshot" => Status(),
+                "checkChore" => CheckChore(_snapshot!, Field<string>(request, "choreId") ?? ""),
+                "snooze" => Snooze(_snapshot!),
+                "safetyRelease" => StartSafetyRelease(_snapshot!),
+                "notifyParent" => NotifyParent(_snapshot!, request),
+                "reminderPlan" => SaveReminderPlan(_snapshot!, request),
+                "addOwnTask" => SendTask.Read(JsonSerializer.SerializeToElement(request)) is null
+                    ? Failed("The task could not be read.")
+                    : Ok(),
+                "chorePhoto" => _state["chorePhoto"]?["id"]?.GetValue<string>() == Field<string>(request, "choreId")
+                    ? Ok("chorePhoto")
+                    : Ok(),
+                "allowedApps" => AllowedApps(_snapshot!, Field<AppChoiceCandidate[]>(request, "candidates") ?? []),
+                // The family server, Windows updates and the web console are not here.
+                "archiveOwnTask" or "webSignIn" or "refresh" or "installUpdate" => Ok(),
+                "log" => With(Ok(), "log", RollingLog.Excerpt(_log,
+                    DateTimeOffset.UtcNow.AddHours(-(Field<int?>(request, "hours") ?? 168)),
+                    Field<bool>(request, "errorsOnly"), Field<int?>(request, "maxBytes") ?? 256 * 1024)),
+                "usage" => Count(Field<string>(request, "feature")),
+                "pillPositions" => Ok("pillPositions"),
+                "vocabulary" => Ok("vocabulary", "vocabularyTag", "vocabularyLanguage"),
+                _ => Failed($"Unknown command: {command ?? "(none)"}"),
+            };
+        }
+        catch (Exception error)
+        {
+            return Failed(error.Message);
+        }
+    }
+
+    /// <summary>The whole state, with the snapshot brought to its own clock and the decision for the current group.</summary>
+    private JsonObject Status()
+    {
+        var answer = With((JsonObject)_state.DeepClone(), "ok", true);
+        answer["error"] = null;
+        if (_snapshot is { } stored)
+        {
+            var snapshot = stored.At(stored.ServerTime);
+            answer["snapshot"] = JsonSerializer.SerializeToNode(snapshot, Json);
+            answer["decision"] = JsonSerializer.SerializeToNode(
+                PolicyEvaluator.Evaluate(snapshot, Cluster, Mode, ReleaseUntil), Json);
+        }
+        return answer;
+    }
+
+    private JsonObject CheckChore(DashboardSnapshot snapshot, string choreId)
+    {
+        var done = snapshot.WithChoreDone(choreId, snapshot.CheckDate(choreId), snapshot.ServerTime);
+        if (ReferenceEquals(done, snapshot))
+        {
+            return Failed(snapshot.CanCheckOffHere(choreId) ? "That task is not waiting to be done." : "That task needs a photo.");
+        }
+        _snapshot = done;
+        return Status();
+    }
+
+    private JsonObject Snooze(DashboardSnapshot snapshot)
+    {
+        var now = snapshot.ServerTime;
+        var current = snapshot.At(now).Current;
+        if (current.SnoozesRemaining <= 0 || SnoozeRules.Opportunity(current, Cluster, now, snapshot.Policy) is not { } context)
+        {
+            return Failed("No snooze is offered right now.");
+        }
+        var use = new SnoozeUse(now, now.AddMinutes(snapshot.Policy.SnoozeLengthMinutes), context with { Cluster = Cluster });
+        _snapshot = snapshot with
+        {
+            Current = snapshot.Current with
+            {
+                SnoozesUsed = snapshot.Current.SnoozesUsed + 1,
+                ActiveSnooze = new ActiveSnooze(use),
+                LocalSnoozeHistory = [.. snapshot.Current.LocalSnoozeHistory, use],
+            },
+        };
+        _state["snoozeUntil"] = use.Until;
+        return Status();
+    }
+
+    private JsonObject StartSafetyRelease(DashboardSnapshot snapshot)
+    {
+        var (today, now) = (snapshot.DateKey, snapshot.ServerTime);
+        var release = new SafetyReleaseState(today,
+            SafetyRelease.PerDay - (Field<int?>(_state, "safetyReleasesLeftToday") ?? SafetyRelease.PerDay), ReleaseUntil);
+        if (!SafetyRelease.CanStart(release, today, now, snapshot.Policy.SafetyReleaseAllowed))
+        {
+            return Failed(GatesCopy.SafetyReleaseUnavailable);
+        }
+        release = SafetyRelease.Start(release, today, now);
+        _state["safetyReleaseUntil"] = release.Until;
+        _state["safetyReleasesLeftToday"] = SafetyRelease.RemainingToday(release, today);
+        return Status();
+    }
+
+    private JsonObject NotifyParent(DashboardSnapshot snapshot, JsonObject request)
+    {
+        var now = snapshot.ServerTime;
+        var current = snapshot.At(now).Current;
+        var ask = new NotifyParentAsk(
+            Field<int?>(request, "minutes"),
+            (Field<string[]>(request, "reasons") ?? []).Select(NotifyParentAsk.ParseReason).OfType<NotifyReason>().ToArray(),
+            Field<string>(request, "note"),
+            Field<string>(request, "suggestedGroup"),
+            Field<string>(request, "appName"),
+            Field<string>(request, "appExe"),
+            Field<string>(request, "cluster")).Clean();
+        var body = ask.Body(Field<string>(request, "requestId") ?? "", snapshot.Policy.KidId, snapshot.DeviceId, now,
+            current.Window?.Zone ?? "", current.SnoozesUsed);
+        Log(LogSeverity.Information, "For the family server: " + JsonSerializer.Serialize(body, Json));
+        _snapshot = snapshot with
+        {
+            Requests = [.. snapshot.Requests, new AccessRequest(AccessRequestState.Pending, now, now + AskLasts, now)
+            {
+                Minutes = ask.Minutes,
+                Cluster = ask.Cluster,
+            }],
+        };
+        return Status();
+    }
+
+    private JsonObject SaveReminderPlan(DashboardSnapshot snapshot, JsonObject request)
+    {
+        var plan = ReminderPlan.Parse(JsonSerializer.SerializeToElement(new JsonObject { ["reminderPlan"] = request.DeepClone() }))!;
+        _snapshot = snapshot with { ReminderPlan = plan with { Chosen = true, UpdatedAt = snapshot.ServerTime.ToString("o") } };
+        return Ok();
+    }
+
+    private JsonObject AllowedApps(DashboardSnapshot stored, AppChoiceCandidate[] candidates)
+    {
+        var snapshot = stored.At(stored.ServerTime);
+        var allowed = AppChoicePolicy.Allowed(candidates, AppClassifier.FromStatus(JsonSerializer.SerializeToElement(_state)),
+            snapshot.Current, snapshot.ServerTime, Mode, snapshot.Policy, ReleaseUntil);
+        return With(Ok(), "allowedApps", JsonSerializer.SerializeToNode(allowed, Json));
+    }
+
+    private JsonObject Count(string? feature)
+    {
+        if (!UsageBeacons.IsValidFeature(feature)) return Failed("Not a feature name.");
+        Log(LogSeverity.Information, "usage " + feature);
+        return Ok();
+    }
+
+    private string Cluster => Field<string>(_state, "currentCluster") ?? "other";
+
+    private ProtectionMode Mode => Field<ProtectionMode>(_state, "protectionMode");
+
+    private DateTimeOffset? ReleaseUntil => Field<DateTimeOffset?>(_state, "safetyReleaseUntil");
+
+    /// <summary>Reads the state file again when it was written since it was last read; a file that can't be read keeps the state before it.</summary>
+    private void Reload()
+    {
+        var written = File.GetLastWriteTimeUtc(_statePath);
+        if (written == _stateWritten) return;
+        try
+        {
+            var state = JsonNode.Parse(File.ReadAllText(_statePath)) as JsonObject
+                ?? throw new JsonException("The state is not a JSON object");
+            _snapshot = state["snapshot"].Deserialize<DashboardSnapshot>(Json);
+            _state = state;
+            _stateWritten = written;
+            Log(LogSeverity.Information, "Read the state from " + _statePath);
+        }
+        catch (Exception error) when (error is IOException or JsonException or UnauthorizedAccessException)
+        {
+            Log(LogSeverity.Warning, "The state file could not be read: " + error.Message);
+        }
+    }
+
+    private static T? Field<T>(JsonObject message, string name) => message[name].Deserialize<T>(Json);
+
+    private static JsonObject With(JsonObject answer, string name, JsonNode? value)
+    {
+        answer[name] = value;
+        return answer;
+    }
+
+    /// <summary>Ok, with the named fields copied from the state.</summary>
+    private JsonObject Ok(params string[] fromState)
+    {
+        var answer = new JsonObject { ["ok"] = true };
+        foreach (var name in fromState)
+        {
+            answer[name] = _state[name]?.DeepClone();
+        }
+        return answer;
+    }
+
+    private JsonObject Failed(string error)
+    {
+        Log(LogSeverity.Warning, error);
+        return new JsonObject { ["ok"] = false, ["error"] = error };
+    }
+
+    private void Log(LogSeverity severity, string message)
+    {
+        var entry = RollingLog.Entry(DateTimeOffset.UtcNow, severity, "GatesService", message);
+        lock (_lock) _log.Add(entry);
+        Console.Write(RollingLog.Format(entry));
+    }
+}
