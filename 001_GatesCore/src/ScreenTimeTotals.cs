@@ -50,7 +50,7 @@ public sealed record ScreenTimeTotals(
                 : [id];
             devices.Add(new ScreenTimeDevice(
                 member.TryGetProperty("name", out JsonElement name) ? name.GetString() ?? "" : "",
-                usage.GetValueOrDefault(id),
+                deviceIds.Sum(device => usage.GetValueOrDefault(device)),
                 thisDeviceId is not null && deviceIds.Contains(thisDeviceId)));
         }
 

@@ -76,13 +76,14 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
             var command = Field<string>(request, "command");
             Log(LogSeverity.Information, "command " + command);
             if (command is "checkChore" or "snooze" or "safetyRelease" or "notifyParent" or "reminderPlan" or "allowedApps"
+                    or "rejectParentSignIn"
                 && _snapshot is null)
             {
                 return Failed("This PC is not paired.");
             }
             return command switch
             {
-                "snapshot" => Status(),
+                "snapshot" => Status(request["foreground"] as JsonObject),
                 "checkChore" => CheckChore(_snapshot!, Field<string>(request, "choreId") ?? ""),
                 "snooze" => Snooze(_snapshot!),
                 "safetyRelease" => StartSafetyRelease(_snapshot!),
@@ -95,8 +96,14 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
                     ? Ok("chorePhoto")
                     : Ok(),
                 "allowedApps" => AllowedApps(_snapshot!, Field<AppChoiceCandidate[]>(request, "candidates") ?? []),
-                // The family server, Windows updates and the web console are not here.
-                "archiveOwnTask" or "webSignIn" or "refresh" or "installUpdate" => Ok(),
+                "rejectParentSignIn" => RejectParentSignIn(_snapshot!, Field<string>(request, "pairingId")),
+                "screenTimeOff" => TestingAccess.CanDisable(Field<string>(request, "password"))
+                    ? Protect(ProtectionMode.TestingDisabled, new PasswordScreenTimeOff(_snapshot?.ServerTime ?? DateTimeOffset.UtcNow, null, null))
+                    : Failed("That password is not right."),
+                "screenTimeOn" => Protect(ProtectionMode.Active, null),
+                // The family server, Windows updates, the web console and the desktop's supervisor are not here.
+                "archiveOwnTask" or "webSignIn" or "refresh" or "installUpdate" or "checkForUpdates" or "feedback"
+                    or "startPairing" or "websiteCode" or "desktopReady" or "desktopRestart" or "sessionEnding" => Ok(),
                 "log" => With(Ok(), "log", RollingLog.Excerpt(_log,
                     DateTimeOffset.UtcNow.AddHours(-(Field<int?>(request, "hours") ?? 168)),
                     Field<bool>(request, "errorsOnly"), Field<int?>(request, "maxBytes") ?? 256 * 1024)),
@@ -112,9 +119,16 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
         }
     }
 
-    /// <summary>The whole state, with the snapshot brought to its own clock and the decision for the current group.</summary>
-    private JsonObject Status()
+    /// <summary>The whole state, with the snapshot brought to its own clock and the decision for the current group:
+    /// the group the state's cluster maps file the app in front in, when the desktop names it.</summary>
+    private JsonObject Status(JsonObject? foreground = null)
     {
+        if (foreground is not null && Field<string>(foreground, "executable") is { } executable)
+        {
+            var classifier = AppClassifier.FromStatus(JsonSerializer.SerializeToElement(_state));
+            _state["currentCluster"] = classifier.Classify(executable, Field<string>(foreground, "publisher") ?? "");
+            _state["currentAppFiled"] = classifier.IsFiled(executable);
+        }
         var answer = With((JsonObject)_state.DeepClone(), "ok", true);
         answer["error"] = null;
         if (_snapshot is { } stored)
@@ -220,6 +234,19 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
     {
         if (!UsageBeacons.IsValidFeature(feature)) return Failed("Not a feature name.");
         Log(LogSeverity.Information, "usage " + feature);
+        return Ok();
+    }
+
+    private JsonObject RejectParentSignIn(DashboardSnapshot snapshot, string? pairingId)
+    {
+        if (snapshot.ParentSignIn?.PairingId == pairingId) _snapshot = snapshot with { ParentSignIn = null };
+        return Ok();
+    }
+
+    private JsonObject Protect(ProtectionMode mode, PasswordScreenTimeOff? passwordOff)
+    {
+        _state["protectionMode"] = (int)mode;
+        _state["passwordOff"] = JsonSerializer.SerializeToNode(passwordOff, Json);
         return Ok();
     }
 

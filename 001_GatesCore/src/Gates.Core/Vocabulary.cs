@@ -8,40 +8,37 @@ namespace Gates.Core;
 /// The copy file: every word Time Gates shows, read by a dotted path.
 ///
 /// A path segment names a property, an index into a list, or the "id" of an
-/// object inside a list (`groups.games.name`). Placeholders are written `{name}`.
+/// object inside a list (`groups.play.name`). Placeholders are written `{name}`.
 public sealed class Vocabulary
 {
     const string BundledResource = "Gates.Core.copy.en.json";
 
-    static readonly Lazy<Vocabulary> bundled = new(LoadBundled);
-    static volatile Vocabulary? current;
+    static readonly Lazy<Vocabulary> _bundled = new(LoadBundled);
+    static volatile Vocabulary? _current;
 
-    readonly JsonObject root;
-    readonly CultureInfo culture;
+    readonly JsonObject _root;
+    readonly CultureInfo _culture;
 
     Vocabulary(JsonObject root, string? tag, string? language)
     {
-        this.root = root;
+        _root = root;
         ETag = tag;
-        Language = language;
-        culture = CultureFor(language);
+        _culture = CultureFor(language);
     }
 
     /// The copy shipped in this build.
-    public static Vocabulary Bundled => bundled.Value;
+    public static Vocabulary Bundled => _bundled.Value;
 
     /// The copy in use: the bundled one until the service sends a newer one.
-    public static Vocabulary Current => current ?? Bundled;
+    public static Vocabulary Current => _current ?? Bundled;
 
     /// How counts and times are written in the current copy's language.
-    public static CultureInfo Culture => Current.culture;
+    public static CultureInfo Culture => Current._culture;
 
     /// Which version of the copy this is; the service names its copy by the same tag.
     public string? ETag { get; }
 
-    public string? Language { get; }
-
-    public static void Use(Vocabulary vocabulary) => current = vocabulary;
+    public static void Use(Vocabulary vocabulary) => _current = vocabulary;
 
     /// A copy file sent over the pipe, or null when it cannot be read.
     public static Vocabulary? TryParse(byte[] json, string? tag, string? language)
@@ -59,8 +56,11 @@ public sealed class Vocabulary
     }
 
     /// The wording at the path in the current copy, with its placeholders filled.
-    public static string T(string path, params (string Name, object? Value)[] values) =>
-        Current.Fill(Current.Text(path), values);
+    public static string T(string path, params (string Name, object? Value)[] values)
+    {
+        var words = Current;
+        return words.Fill(words.Text(path), values);
+    }
 
     /// The wording at the path; the path itself when the copy has none.
     public string Text(string path) => TextOrNull(path) ?? path;
@@ -78,20 +78,18 @@ public sealed class Vocabulary
             ? list.OfType<JsonValue>().Select(item => item.TryGetValue(out string? text) ? text : null).OfType<string>().ToList()
             : Array.Empty<string>();
 
-    /// The ids of the objects in a list (or the names of an object's members).
-    public IReadOnlyList<string> Ids(string path) => Find(path) switch
-    {
-        JsonArray list => list.OfType<JsonObject>().Select(item => (string?)item["id"]).OfType<string>().ToList(),
-        JsonObject map => map.Select(pair => pair.Key).ToList(),
-        _ => Array.Empty<string>(),
-    };
+    /// The ids of the objects in a list.
+    public IReadOnlyList<string> Ids(string path) =>
+        Find(path) is JsonArray list
+            ? list.OfType<JsonObject>().Select(item => (string?)item["id"]).OfType<string>().ToList()
+            : Array.Empty<string>();
 
     public bool Flag(string path) =>
         Find(path) is JsonValue value && value.TryGetValue(out bool flag) && flag;
 
     JsonNode? Find(string path)
     {
-        JsonNode? node = root;
+        JsonNode? node = _root;
         foreach (var segment in path.Split('.'))
         {
             node = node switch
@@ -110,7 +108,7 @@ public sealed class Vocabulary
     string Fill(string text, (string Name, object? Value)[] values)
     {
         foreach (var (name, value) in values)
-            text = text.Replace("{" + name + "}", Convert.ToString(value, culture) ?? "");
+            text = text.Replace("{" + name + "}", Convert.ToString(value, _culture) ?? "");
         return text;
     }
 

@@ -30,6 +30,13 @@ public partial class App : Application
         MainWindow.Show();
     }
 
+    protected override void OnExit(ExitEventArgs e)
+    {
+        // A running UI test session stops listening with the app.
+        Testing.Stop();
+        base.OnExit(e);
+    }
+
     // Swaps the one merged palette dictionary; every surface paints through DynamicResource.
     private void UsePalette()
     {

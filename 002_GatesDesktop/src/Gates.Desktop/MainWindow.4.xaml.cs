@@ -676,9 +676,9 @@ public partial class MainWindow
     private void RenderPcControl()
     {
         var app = (App)Application.Current;
-        TestingNoteText.Text = app.Testing.IsRunning || app.RelayTesting.IsRunning
+        TestingHeading.Text = app.Testing.IsRunning || app.RelayTesting.IsRunning
             ? GatesCopy.DeveloperTesting
-            : GatesCopy.TestingNote;
+            : GatesCopy.TestingHeading;
     }
 
     private void Feedback_Click(object sender, RoutedEventArgs e) => ShowBugReport("dashboard");
@@ -757,7 +757,7 @@ public partial class MainWindow
         CheckUpdatesLink.IsEnabled = false;
         if (!install) CheckUpdatesLink.Content = GatesCopy.CheckingForUpdates;
         await ReportAsync(() => SendUpdateAsync(install ? "installUpdate" : "checkForUpdates"));
-        CheckUpdatesLink.IsEnabled = true;
+        if (_response is { } latest) RenderUpdate(latest.Update, DateTimeOffset.UtcNow);
     }
 
     // No guide ships with the app: it opens the family website, where the guide lives.

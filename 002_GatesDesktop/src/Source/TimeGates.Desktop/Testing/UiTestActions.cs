@@ -88,7 +88,7 @@ internal static class UiTestActions
                 return Write(directory, name, new { text = Text(window) });
         }
 
-        var target = step.Target!;
+        var target = step.Target ?? throw new InvalidOperationException("This action needs a target control.");
         Seen? seen = null;
         if (step.Action == "assert")
         {

@@ -2,7 +2,7 @@ using WinApplication = System.Windows.Application;
 
 namespace Gates.Desktop.Testing;
 
-// App.RelayTesting: runs testing-relay commands against the live UI; Running while one is in hand.
+// App.RelayTesting: runs testing-relay commands against the live UI; IsRunning while one is in hand.
 public sealed class UiTestRelay
 {
     private readonly GatesPipeClient pipe = new();
