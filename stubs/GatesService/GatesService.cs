@@ -131,6 +131,7 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
         }
         var answer = With((JsonObject)_state.DeepClone(), "ok", true);
         answer["error"] = null;
+        (answer["chorePhoto"] as JsonObject)?.Remove("data"); // the picture itself comes with "chorePhoto"
         if (_snapshot is { } stored)
         {
             var snapshot = stored.At(stored.ServerTime);

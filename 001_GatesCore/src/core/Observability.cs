@@ -60,9 +60,9 @@ public sealed class RollingLog
         if (visibleSource.Length == 0) visibleSource = "Time Gates";
         if (visibleSource.Length > MaxSourceCharacters) visibleSource = visibleSource[..MaxSourceCharacters];
 
-        var visibleMessage = Clip(Plain(message).ReplaceLineEndings(" "), MaxMessageCharacters);
+        var visibleMessage = Clip(Plain(LogRedactor.Redact(message)).ReplaceLineEndings(" "), MaxMessageCharacters);
         var visibleDetail = string.IsNullOrWhiteSpace(detail) ? null
-            : Clip(Plain(detail).ReplaceLineEndings("\n").TrimEnd(), MaxDetailCharacters);
+            : Clip(Plain(LogRedactor.Redact(detail)).ReplaceLineEndings("\n").TrimEnd(), MaxDetailCharacters);
         return new LogEntry(at.ToUniversalTime(), severity, visibleSource, visibleMessage, visibleDetail);
     }
 

@@ -17,7 +17,9 @@ public class ErrorReportTests
         var clipped = ErrorReportProtocol.FromLog(new LogEntry(At, LogSeverity.Error, new string('s', 70), new string('m', 600)), "b", "os");
         Assert.Equal(("error", 60, 500, '…', null), (clipped.Level, clipped.Source.Length, clipped.Message.Length, clipped.Message[^1], clipped.Detail));
         Assert.Equal("(no message)", ErrorReportProtocol.FromLog(new LogEntry(At, LogSeverity.Error, "Pipe", " "), "b", "os").Message);
-        Assert.Equal(("", "token=1"), (LogRedactor.Redact(null), LogRedactor.Redact("token=1")));
+        Assert.Equal(("", "sign-in token=[redacted]&page=1 for [redacted], Bearer [redacted]"),
+            (LogRedactor.Redact(null), LogRedactor.Redact("sign-in token=abc123&page=1 for sam@example.org, bearer eyJ.x-y")));
+        Assert.Equal("\"password\": \"[redacted]\"", RollingLog.Entry(At, LogSeverity.Error, "Pipe", "\"password\": \"hunter2\"").Message);
 
         var body = JsonDocument.Parse(JsonSerializer.Serialize(ErrorReportProtocol.Body(Enumerable.Repeat(clipped, 30)))).RootElement;
         Assert.Equal(25, body.GetArrayLength());

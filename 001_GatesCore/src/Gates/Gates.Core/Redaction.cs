@@ -5,7 +5,12 @@ namespace Gates.Core;
 public static class LogRedactor
 {
     public const string Redacted = "[redacted]";
-    static readonly (Regex Pattern, string Replacement)[] Rules = Array.Empty<(Regex, string)>();
+    static readonly (Regex Pattern, string Replacement)[] Rules =
+    [
+        (new Regex(@"(?i)\bbearer\s+[A-Za-z0-9._~+/=-]+"), "Bearer " + Redacted),
+        (new Regex(@"(?i)\b(password|token|secret|signature)(""?\s*[=:]\s*""?)[^\s&"",;]+"), "$1$2" + Redacted),
+        (new Regex(@"[A-Za-z0-9._%+-]+@[A-Za-z0-9-]+(\.[A-Za-z0-9-]+)+"), Redacted),
+    ];
 
     public static string Redact(string? value) => Redact(value, out _);
 
