@@ -6,7 +6,7 @@ using Gates.Core;
 namespace Gates.Stubs;
 
 /// <summary>
-/// The stand-in for the Time Gates service (see Program.cs). Its state is the file's LocalResponse;
+/// The stand-in for the Time Gates Windows service (see Program.cs). Its state is the file's LocalResponse;
 /// the snapshot in it is held as the core's <see cref="DashboardSnapshot"/>, its clock is the
 /// snapshot's <c>serverTime</c>, and the decision is always worked out, never read from the file.
 /// What a message changes lives in memory until the file is written again.

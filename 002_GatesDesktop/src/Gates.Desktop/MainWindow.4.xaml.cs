@@ -14,11 +14,9 @@ public partial class MainWindow
 {
     private const string ServiceUnavailable = "Time Gates cannot reach its Windows service. Trying again…";
 
-    private Task RefreshAsync() => RefreshAsync(loadSnapshot: true);
-
     // Asks the service for the whole status with the app in front, then pushes it into every surface.
     // One refresh at a time; a failed ask says so and the next tick tries again.
-    private async Task RefreshAsync(bool loadSnapshot)
+    private async Task RefreshAsync()
     {
         if (_quitting || _updating) return;
         _updating = true;
@@ -28,13 +26,14 @@ public partial class MainWindow
             // While the gate shows, its own windows stand for the app it holds.
             if (_overlay is { IsVisible: true } && foreground?.ProcessId == Environment.ProcessId)
                 foreground = _heldApp;
+            // An app chosen from the gate while this ask is out makes its answer stale.
+            var revision = _foregroundRevision;
             LocalResponse response;
             try
             {
                 response = await _pipe.SendAsync(new
                 {
                     command = "snapshot",
-                    loadSnapshot,
                     foreground = foreground is null ? null : new
                     {
                         name = foreground.Name,
@@ -58,9 +57,8 @@ public partial class MainWindow
                 return;
             }
             _serviceUnavailable = false;
+            if (revision != _foregroundRevision) return;
             _lastForeground = foreground;
-            if (!loadSnapshot && response.Snapshot is null && _response?.Snapshot is { } kept)
-                response = response with { Snapshot = kept };
             await ShowResponseAsync(response);
         }
         finally
@@ -142,7 +140,11 @@ public partial class MainWindow
             if (_overlay is null)
             {
                 _overlay = new OverlayWindow(_pipe, SetTestingDisabledAsync);
-                _overlay.ForegroundActivated += async (_, _) => await RefreshAsync();
+                _overlay.ForegroundActivated += async (_, _) =>
+                {
+                    _foregroundRevision++;
+                    await RefreshAsync();
+                };
                 _overlay.ChoreChecked += async (_, choreId) =>
                 {
                     _reminderNotifications.SuppressChore(choreId);

@@ -13,8 +13,9 @@ namespace Gates.Desktop;
 /// afresh and one that cannot be written keeps them for this run.</summary>
 internal sealed class OwnPlanController
 {
+    private static readonly string FilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gates", "own-choices.json");
     private readonly System.Windows.Forms.NotifyIcon _tray;
-    private readonly string _path;
     private string? _reminderTitle;
     private Window? _cover;
     private OwnZoneWindow? _covering;
@@ -24,12 +25,10 @@ internal sealed class OwnPlanController
 
     public OwnPlanChoices Choices { get; }
 
-    public OwnPlanController(System.Windows.Forms.NotifyIcon tray, string? path = null)
+    public OwnPlanController(System.Windows.Forms.NotifyIcon tray)
     {
         _tray = tray;
-        _path = path ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gates", "own-choices.json");
-        Choices = Load(_path);
+        Choices = Load();
         // Only this controller's own reminder balloon opens Time Gates.
         _tray.BalloonTipClicked += (_, _) =>
         {
@@ -177,11 +176,11 @@ internal sealed class OwnPlanController
 
     private static Brush Paint(string key) => (Brush)Application.Current.Resources[key];
 
-    private static OwnPlanChoices Load(string path)
+    private static OwnPlanChoices Load()
     {
         try
         {
-            if (File.Exists(path) && JsonSerializer.Deserialize<OwnPlanChoices>(File.ReadAllText(path)) is { } saved)
+            if (File.Exists(FilePath) && JsonSerializer.Deserialize<OwnPlanChoices>(File.ReadAllText(FilePath)) is { } saved)
                 return saved;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
@@ -195,10 +194,10 @@ internal sealed class OwnPlanController
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            var temporary = _path + ".tmp";
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+            var temporary = FilePath + ".tmp";
             File.WriteAllText(temporary, JsonSerializer.Serialize(Choices));
-            File.Move(temporary, _path, overwrite: true);
+            File.Move(temporary, FilePath, overwrite: true);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -13,8 +13,6 @@ public sealed record ThemedDashboardMessage(string Type, string? Action = null, 
 /// <summary>The bundled page's side of the themed dashboard: its one entry address and the messages it may post.</summary>
 public static class ThemedDashboardProtocol
 {
-    public const string Entry = "https://dashboard.tempo.local/index.html";
-
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     /// <summary>Only the bundled page itself: https, the virtual host, port 443, /index.html, no query or user info.</summary>

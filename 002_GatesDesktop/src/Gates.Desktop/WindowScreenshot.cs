@@ -37,7 +37,7 @@ internal static class WindowScreenshot
         return Png(Render(composed, window));
     }
 
-    private static RenderTargetBitmap Render(Visual visual, Window window)
+    internal static RenderTargetBitmap Render(Visual visual, Window window)
     {
         var dpi = VisualTreeHelper.GetDpi(window);
         var bitmap = new RenderTargetBitmap(

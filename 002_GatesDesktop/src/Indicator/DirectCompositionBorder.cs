@@ -68,6 +68,7 @@ internal sealed class DirectCompositionBorder : IDisposable
     // Only the four edges are drawn; the rest of the sparse surface stays empty, so clear.
     private void Draw(BorderAppearance appearance, int thickness)
     {
+        Check(Method<Trim>(_surface, 9)(_surface, nint.Zero, 0));       // Trim: a thinner band leaves nothing behind
         var width = _bounds.Width;
         var height = _bounds.Height;
         var band = Math.Clamp((int)Math.Round(thickness * GetDpiForWindow(_window!.Handle) / 96.0), 1, Math.Min(width, height) / 2);
@@ -152,6 +153,7 @@ internal sealed class DirectCompositionBorder : IDisposable
     private delegate int CreateObject(nint self, out nint created);
     private delegate int CreateSurface(nint self, uint width, uint height, int format, int alphaMode, out nint surface);
     private delegate int WithObject(nint self, nint other);
+    private delegate int Trim(nint self, nint rectangles, uint count);
     private delegate int BeginDraw(nint self, ref Rect update, ref Guid id, out nint updateObject, out Point offset);
     private delegate void UpdateSubresource(nint self, nint resource, uint subresource, ref Box box, nint data, uint rowPitch, uint depthPitch);
 

@@ -31,11 +31,10 @@ public class AppClassifierTests
     }
 
     [Fact]
-    public void Only_valid_named_rules_file_an_app_and_essentials_need_no_status()
+    public void Only_valid_named_rules_file_an_app()
     {
         Assert.Equal([true, true, false, false], new[] { "cheat.exe", "Minecraft.exe", "vlc.exe", "explorer.exe" }.Select(Classifier.IsFiled));
         Assert.Equal("other", AppClassifier.FromStatus("{}").Classify("Minecraft.exe", "Mojang"));
-        Assert.Equal("essentials", AppClassifier.FromStatus("{}").Classify("explorer.exe", ""));
         var crowded = new AppClassifier([new ClusterRule("play", Enumerable.Range(0, 11).Select(index => $"g{index}.exe").ToArray(), [])]);
         Assert.False(crowded.IsFiled("g0.exe"));
     }

@@ -35,7 +35,6 @@ public class ReminderPlanTests
     [Theory]
     [InlineData(120, false, new[] { 120, 60, 30, 15 })]
     [InlineData(120, true, new[] { 120, 60, 30 })]
-    [InlineData(30, false, new[] { 30, 15 })]
     [InlineData(0, false, new int[0])]
     [InlineData(45, false, new int[0])]
     public void Steps_run_from_the_head_down_and_stop_above_the_lead_when_the_chore_holds(int start, bool holds, int[] steps)

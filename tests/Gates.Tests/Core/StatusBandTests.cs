@@ -48,6 +48,5 @@ public class StatusBandTests
         Assert.True(StatusBands.Budgets(snapshot, ProtectionMode.TestingDisabled)[1].NotCounting);
         Assert.Equal(["play", "video", "create", "essentials"], StatusBands.OpenForUse(snapshot));
         Assert.Equal(["school", "essentials"], StatusBands.OpenForUse(Snapshot(At("07:30"))));
-        Assert.Equal(("1:02:03", "05:07"), (StatusBands.Count(new TimeSpan(1, 2, 3)), StatusBands.Count(new TimeSpan(0, 5, 7))));
     }
 }

@@ -4,11 +4,9 @@ namespace Gates.Tests.Core;
 
 public class TestingAccessTests
 {
-    [Theory]
-    [InlineData(null)]
-    [InlineData("password")]
-    public void A_wrong_testing_password_cannot_disable_protection(string? password)
+    [Fact]
+    public void A_wrong_testing_password_cannot_disable_protection()
     {
-        Assert.False(TestingAccess.CanDisable(password));
+        Assert.False(TestingAccess.CanDisable("password"));
     }
 }

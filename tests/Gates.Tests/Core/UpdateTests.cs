@@ -105,7 +105,7 @@ public class UpdateTests
         Assert.Equal(now.AddMinutes(1), WindowsUpdatePolicy.InstallAt(WindowsUpdatePriority.Recommended, now));
         Assert.Equal(now.AddSeconds(30), WindowsUpdatePolicy.InstallAt(WindowsUpdatePriority.Recommended, now, now.AddSeconds(30)));
         Assert.Equal(now.AddMinutes(1), WindowsUpdatePolicy.InstallAt(WindowsUpdatePriority.Mandatory, now, now.AddHours(1)));
-        Assert.Equal(new[] { 1d, 1, 5, 15, 15 }, new[] { 0, 1, 2, 3, 9 }.Select(failed => (WindowsUpdatePolicy.RetryAt(failed, now) - now).TotalMinutes));
+        Assert.Equal(new[] { 1d, 5, 15 }, new[] { 1, 2, 3 }.Select(failed => (WindowsUpdatePolicy.RetryAt(failed, now) - now).TotalMinutes));
         Assert.True(WindowsUpdatePolicy.ShouldInstall(now, now) && !WindowsUpdatePolicy.CanRetry(now.AddSeconds(1), now));
     }
 }

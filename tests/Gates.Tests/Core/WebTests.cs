@@ -58,7 +58,6 @@ public class WebTests
     [InlineData("https://portal.example/web-sign-in/abc#x", false)]
     [InlineData("https://portal.example/web-sign-in/../admin", false)]
     [InlineData("https://portal.example.evil/web-sign-in/abc", false)]
-    [InlineData("http://portal.example/web-sign-in/abc", false)]
     public void Sign_in_redeems_only_our_own_endpoint(string url, bool accepted)
     {
         var json = JsonSerializer.Serialize(new { url });

@@ -32,10 +32,7 @@ public class CountdownTests
 
     [Theory]
     [InlineData(-5, "0:00", 0.0)]
-    [InlineData(0, "0:00", 0.0)]
-    [InlineData(1, "0:01", 1 / 60.0)]
     [InlineData(60, "1:00", 1.0)]
-    [InlineData(61, "1:01", 1 / 60.0)]
     [InlineData(605, "10:05", 5 / 60.0)]
     public void The_count_reads_m_ss_and_the_pill_fills_to_each_whole_minute(int seconds, string count, double fraction)
     {

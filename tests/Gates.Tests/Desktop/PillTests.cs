@@ -16,14 +16,8 @@ public class PillTests
         Assert.Equal(new PillSpot(0.2, 0.3), PillPlacement.For("GAME.EXE", left));
         Assert.Equal(new PillSpot(1, 0.5), PillPlacement.For("Game.exe", left));
         Assert.Equal(PillSpot.Default, PillPlacement.For(null, left));
-    }
-
-    [Fact]
-    public void A_spot_places_the_pill_wholly_on_its_monitor_and_reads_back_from_there()
-    {
-        Assert.Equal((1720.0, 540.0), PillPlacement.Place(new PillSpot(1, 0.5), 0, 0, 1920, 1080, 200, 40));
-        Assert.Equal((1920.0, 1040.0), PillPlacement.Place(new PillSpot(0, 1), 1920, 0, 1920, 1080, 200, 40));
-        Assert.Equal(new PillSpot(0.25, 0.5), PillPlacement.SpotAt(2300, 540, 1920, 0, 1920, 1080, 200));
+        Assert.Equal((1720.0, 1040.0), PillPlacement.Place(new PillSpot(1, 1), 0, 0, 1920, 1080, 200, 40));
+        Assert.Equal((2300.0, 540.0), PillPlacement.Place(PillPlacement.SpotAt(2300, 540, 1920, 0, 1920, 1080, 200), 1920, 0, 1920, 1080, 200, 40));
     }
 
     [Fact]

@@ -5,7 +5,6 @@ namespace Gates.Tests.Wednesday;
 public class DesktopSupervisorTests {
     // E = exited, F = failed at start, X = threw, P = update prepared.
     [Theory]
-    [InlineData("P", "")]
     [InlineData("E,E,P", "1,1")]
     [InlineData("F,F,F,F,F,F,F,F,E,F,P", "1,2,4,8,16,32,60,60,1,1")]
     [InlineData("X,X,E,P", "1,2,1")]

@@ -312,16 +312,8 @@ internal static class UiTestActions
 
     private static byte[] Jpeg(Window window)
     {
-        var dpi = VisualTreeHelper.GetDpi(window);
-        var bitmap = new RenderTargetBitmap(
-            Math.Max(1, (int)Math.Ceiling(window.ActualWidth * dpi.DpiScaleX)),
-            Math.Max(1, (int)Math.Ceiling(window.ActualHeight * dpi.DpiScaleY)),
-            dpi.PixelsPerInchX,
-            dpi.PixelsPerInchY,
-            PixelFormats.Pbgra32);
-        bitmap.Render(window);
         var encoder = new JpegBitmapEncoder { QualityLevel = 85 };
-        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        encoder.Frames.Add(BitmapFrame.Create(WindowScreenshot.Render(window, window)));
         using var output = new MemoryStream();
         encoder.Save(output);
         return output.ToArray();

@@ -21,7 +21,7 @@ internal static class PillPlacement
 
     /// <summary>The service's suggested spots, by app (process name), from its "pillPositions" answer;
     /// null when the answer cannot be read. Spots that are no position at all are left out.</summary>
-    public static IReadOnlyDictionary<string, PillSpot>? Parse(byte[] utf8Json)
+    public static Dictionary<string, PillSpot>? Parse(byte[] utf8Json)
     {
         try
         {

@@ -34,13 +34,10 @@ internal static class PillPositions
     {
         try
         {
-            if (File.Exists(FilePath)
-                && JsonSerializer.Deserialize<Dictionary<string, PillSpot>>(File.ReadAllText(FilePath)) is { } saved)
-                return saved
-                    .Where(item => item.Value is { } spot && double.IsFinite(spot.CentreX) && double.IsFinite(spot.Top))
-                    .ToDictionary(item => item.Key, item => item.Value.Clamped(), StringComparer.OrdinalIgnoreCase);
+            if (File.Exists(FilePath) && PillPlacement.Parse(File.ReadAllBytes(FilePath)) is { } saved)
+                return saved;
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
         }
         return new Dictionary<string, PillSpot>(StringComparer.OrdinalIgnoreCase);
