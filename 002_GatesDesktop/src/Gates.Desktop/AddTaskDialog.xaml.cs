@@ -77,7 +77,7 @@ public partial class AddTaskDialog : Window
         var error = await _submit(SendTask.Request(TitleBox.Text, _due, now, _timeZone, stamp));
         if (error is null)
         {
-            DialogResult = true;
+            if (IsVisible) DialogResult = true;
             return;
         }
         ErrorText.Text = error;

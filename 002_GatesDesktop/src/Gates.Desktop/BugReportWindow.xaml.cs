@@ -91,7 +91,7 @@ public partial class BugReportWindow : Window
             }
             if (!response.FeedbackQueued)
             {
-                DialogResult = true;
+                if (IsVisible) DialogResult = true;
                 return;
             }
             // Queued offline: say so, and let the person close the window.

@@ -518,6 +518,9 @@ public partial class MainWindow
     private void AppearanceUpdated(object? sender, EventArgs e)
     {
         RenderAppearanceChoices();
+        // Rows painted in code keep the old palette's brushes until they are drawn again.
+        _layoutApplied = false;
+        ApplyLayout();
         if (_response is { Snapshot: { } snapshot } response) _ = RenderThemedDashboardAsync(snapshot, response);
     }
 

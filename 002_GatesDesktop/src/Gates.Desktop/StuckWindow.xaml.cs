@@ -63,8 +63,8 @@ public partial class StuckWindow : Window
 
     void Quit_Click(object sender, RoutedEventArgs e)
     {
-        QuitRequested?.Invoke(this, EventArgs.Empty);
         Close();
+        QuitRequested?.Invoke(this, EventArgs.Empty);
     }
 
     void Close_Click(object sender, RoutedEventArgs e) => Close();
