@@ -82,7 +82,7 @@ public partial class MainWindow
         _response = response;
         _ownMode = response.OwnMode;
         var appearance = ((App)Application.Current).Appearance;
-        if (!_appearanceSeedFailed && response.Appearance is { } seed && !appearance.Seed(seed))
+        if (response.Appearance is { } seed && !appearance.Seed(seed) && !_appearanceSeedFailed)
         {
             _appearanceSeedFailed = true;
             DesktopLog.Warning("Gates.Desktop.MainWindow", $"The service names an unknown appearance \"{seed}\"");
@@ -96,6 +96,7 @@ public partial class MainWindow
         else
         {
             RenderUpdate(response.Update, now);
+            _own?.Update(null, now);
             OwnPlanPage.Visibility = Visibility.Collapsed;
             PairingPanel.Visibility = response.Paired ? Visibility.Collapsed : Visibility.Visible;
             RenderPairing(response.Pairing, response.PairingQrCode);
@@ -320,6 +321,8 @@ public partial class MainWindow
         if (NotifyNeedsAction(true) || _response is not { } response) return;
         CloseNotifyWindow();
         var notify = new NotifyParentWindow(_pipe, response, app, cluster, from) { Topmost = _overlay?.IsVisible == true };
+        // Over the gate it is the gate's own window, or the gate puts itself back on top of it.
+        if (_overlay is { IsVisible: true } gate) notify.Owner = gate;
         notify.Sent += (_, timeAsk) =>
         {
             _indicators.NotifySent(timeAsk);
@@ -479,6 +482,11 @@ public partial class MainWindow
     private async Task ReportAsync(Func<Task> work)
     {
         try { await work(); }
+        catch (Exception error) when (SettingsLayer.IsVisible)
+        {
+            // The dashboard's status line is behind the open settings.
+            System.Windows.MessageBox.Show(this, error.Message, GatesCopy.AppName, MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
         catch (Exception error) { ActionStatusText.Text = error.Message; }
     }
 

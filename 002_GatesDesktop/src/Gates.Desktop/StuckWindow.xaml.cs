@@ -13,6 +13,7 @@ public partial class StuckWindow : Window
     public StuckWindow(Window owner, LocalResponse response, Func<Task<LocalResponse>> startSafetyRelease)
     {
         InitializeComponent();
+        DesktopUsage.Record(UsageBeacons.StuckOpen);
         Owner = owner;
         _startSafetyRelease = startSafetyRelease;
         Title = GatesCopy.Stuck;

@@ -11,7 +11,7 @@ public class CountdownTests
     {
         var clock = new CountdownClock();
         var now = At("16:00");
-        var budget = new WarningCountdown("w1/budget/video", now.AddHours(1), "video", 10);
+        var budget = new WarningCountdown("2025-03-03/day/video", now.AddHours(1), "video", 10);
         Assert.Equal(600, clock.Seconds(budget, now));
         Assert.Equal(570, clock.Seconds(budget, now.AddSeconds(30)));
         Assert.Equal(300, clock.Seconds(budget with { MinutesRemaining = 5 }, now.AddSeconds(30)));

@@ -2,7 +2,7 @@ using Gates.Core;
 
 namespace Gates.Desktop;
 
-/// For a budget countdown (an identity containing "/budget/"), keeps one deadline per countdown
+/// For a budget countdown (an identity containing "/day/"), keeps one deadline per countdown
 /// identity that can only move earlier, instead of restarting from the minutes remaining on every
 /// update. Other countdowns use their own close time.
 sealed class CountdownClock
@@ -12,7 +12,7 @@ sealed class CountdownClock
 
     public int Seconds(WarningCountdown countdown, DateTimeOffset now)
     {
-        if (!countdown.Identity.Contains("/budget/", StringComparison.Ordinal))
+        if (!countdown.Identity.Contains("/day/", StringComparison.Ordinal))
         {
             _budgetIdentity = null;
             return Remaining(countdown.ClosesAt, now);
@@ -35,7 +35,7 @@ sealed class CountdownClock
     public DateTimeOffset Deadline(WarningCountdown countdown) =>
         _budgetIdentity == countdown.Identity ? _budgetEndsAt : countdown.ClosesAt;
     public string ReceiptKey(WarningCountdown countdown) =>
-        countdown.Identity.Contains("/budget/", StringComparison.Ordinal)
+        countdown.Identity.Contains("/day/", StringComparison.Ordinal)
             ? countdown.Identity
             : Deadline(countdown).ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
     static int Remaining(DateTimeOffset end, DateTimeOffset now) =>
