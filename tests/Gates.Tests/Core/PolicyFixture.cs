@@ -46,7 +46,7 @@ static class PolicyFixture
       "deviceLimitPlatform": "windows",
       "deviceDayLimits": { "2025-03-03": { "windows": { "limit": 120 } } },
       "limitPools": { "social": "video" },
-      "websiteControls": { "trackingEnabled": true, "blockedDomains": ["Games.Example.com.", "bad domain", "192.168.1.1"] },
+      "websiteControls": { "trackingEnabled": true, "blockedDomains": ["Games.Example.com.", "bad domain", "example.123"] },
       "lockScreenMessages": { "deviceLocked": "Lights out", "groupBudget": 7 },
       "reminderWindows": [
         { "id": "r1", "zone": "free", "zoneName": "Free time", "templateID": "t1", "dateKey": "2025-03-03",
