@@ -20,7 +20,7 @@ public partial class AddTaskDialog : Window
         InitializeComponent();
         _submit = submit;
         _timeZone = snapshot.Policy.TimeZoneIdentifier;
-        _now = DateTimeOffset.UtcNow;
+        _now = snapshot.ServerTime;
         _choices = SendTask.Choices(snapshot.Policy.Windows, _now, _timeZone);
         _due = _choices[0];
         Title = GatesCopy.SendTask.AddTask;
@@ -74,7 +74,7 @@ public partial class AddTaskDialog : Window
         ErrorText.Visibility = Visibility.Collapsed;
         var now = DateTimeOffset.UtcNow;
         var stamp = now.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
-        var error = await _submit(SendTask.Request(TitleBox.Text, _due, now, _timeZone, stamp));
+        var error = await _submit(SendTask.Request(TitleBox.Text, _due, _now, _timeZone, stamp));
         if (error is null)
         {
             if (IsVisible) DialogResult = true;

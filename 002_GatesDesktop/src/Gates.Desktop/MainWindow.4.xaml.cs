@@ -28,7 +28,7 @@ public partial class MainWindow
                 foreground = _heldApp;
             // An app chosen from the gate while this ask is out makes its answer stale.
             var revision = _foregroundRevision;
-            LocalResponse response;
+            LocalResponse? response = null;
             try
             {
                 response = await _pipe.SendAsync(new
@@ -44,16 +44,17 @@ public partial class MainWindow
                     away = PresenceObserver.IsAway(),
                     language = LanguageTag,
                 });
+                if (!response.Ok) throw new InvalidOperationException(response.Error ?? ServiceUnavailable);
             }
             catch (Exception error)
             {
                 if (!_serviceUnavailable)
                     DesktopLog.Warning("Gates.Desktop.MainWindow", "The Time Gates service is unavailable", error);
                 _serviceUnavailable = true;
-                StatusLineText.Text = ServiceUnavailable;
+                StatusLineText.Text = response?.Error ?? ServiceUnavailable;
                 StatusIcon.Visibility = Visibility.Collapsed;
                 StatusLine.Visibility = Visibility.Visible;
-                ThemedDashboard.ShowStatus(ServiceUnavailable);
+                ThemedDashboard.ShowStatus(StatusLineText.Text);
                 return;
             }
             _serviceUnavailable = false;
@@ -714,6 +715,7 @@ public partial class MainWindow
         catch (Exception error)
         {
             PairingStatusText.Text = error.Message;
+            _pairingErrorUntil = DateTimeOffset.UtcNow.AddSeconds(30);
         }
         finally
         {
@@ -774,13 +776,22 @@ public partial class MainWindow
     }
 
     // No guide ships with the app: it opens the family website, where the guide lives.
-    private async void Guide_Click(object sender, RoutedEventArgs e) => await OpenChildWebsiteAsync();
+    private async void Guide_Click(object sender, RoutedEventArgs e)
+    {
+        GuideLink.IsEnabled = false;
+        await ReportAsync(async () => Process.Start(new ProcessStartInfo((await CreateWebSignInUriAsync()).AbsoluteUri) { UseShellExecute = true }));
+        GuideLink.IsEnabled = true;
+    }
 
     private async void InstallUpdate_Click(object sender, RoutedEventArgs e)
     {
         InstallUpdateButton.IsEnabled = false;
         try { await SendUpdateAsync("installUpdate"); }
-        catch (Exception error) { UpdateText.Text = error.Message; }
+        catch (Exception error)
+        {
+            UpdateText.Text = error.Message;
+            _updateErrorUntil = DateTimeOffset.UtcNow.AddSeconds(30);
+        }
         finally { InstallUpdateButton.IsEnabled = true; }
     }
 

@@ -22,6 +22,8 @@ public partial class MainWindow : Window
     readonly PillPreferences _pillPreferences = new();
     readonly ChoreReopenWatch _reopenWatch = new();
     DateTimeOffset _neededErrorUntil = DateTimeOffset.MinValue;
+    DateTimeOffset _updateErrorUntil = DateTimeOffset.MinValue;
+    DateTimeOffset _pairingErrorUntil = DateTimeOffset.MinValue;
     ProtectionMode _protectionMode = ProtectionMode.Unknown;
     BorderAppearance _borderAppearance = BorderAppearance.Default;
     readonly WarningAudio _warningAudio = new();
@@ -304,8 +306,9 @@ public partial class MainWindow : Window
         BuildText.Text = GatesCopy.VersionLine(BuildIdentity.Version, BuildIdentity.BuildID) + GatesCopy.RecommendedSuffix(_response?.ClientUpdate, update);
         UpdatePanel.Visibility = update is null ? Visibility.Collapsed : Visibility.Visible;
         if (update is null) return;
-        UpdateText.Text = GatesCopy.UpdateBanner(update, now);
-        if (_restartWatcherUnavailable)
+        if (now >= _updateErrorUntil)
+            UpdateText.Text = GatesCopy.UpdateBanner(update, now);
+        if (_restartWatcherUnavailable && now >= _updateErrorUntil)
             UpdateText.Text += " Restart Time Gates after the update completes.";
         InstallUpdateButton.Content = GatesCopy.UpdateNow;
         InstallUpdateButton.Visibility = update.Phase == WindowsUpdatePhase.ReadyForInstall ? Visibility.Visible : Visibility.Collapsed;
@@ -313,10 +316,10 @@ public partial class MainWindow : Window
         if (_armedUpdateBuild != update.BuildId && update.Phase is WindowsUpdatePhase.Downloading or WindowsUpdatePhase.ReadyForInstall)
         {
             _restartWatcherUnavailable = false;
+            _armedUpdateBuild = update.BuildId;
             try
             {
                 UpdateRestartWatcher.Arm();
-                _armedUpdateBuild = update.BuildId;
             }
             catch
             {
@@ -388,6 +391,7 @@ public partial class MainWindow : Window
         PairingLinkButton.Visibility = pairing is null ? Visibility.Collapsed : Visibility.Visible;
         PairingStatusText.Text = pairing is not null
             ? $"Waiting for approval · expires in {Math.Max(0, (int)Math.Ceiling((pairing.ExpiresAt - DateTimeOffset.UtcNow).TotalMinutes))} min · {pairing.ExpiresAt.ToLocalTime():HH:mm}"
+            : DateTimeOffset.UtcNow < _pairingErrorUntil ? PairingStatusText.Text
             : _pairingStarted ? "That request ended. Start pairing again to get a new code." : "";
         StartPairingButton.Visibility = pairing is null ? Visibility.Visible : Visibility.Collapsed;
         PairingQrPanel.Visibility = qrCode is null ? Visibility.Collapsed : Visibility.Visible;

@@ -28,7 +28,7 @@ public partial class StuckWindow : Window
     void Render(LocalResponse response)
     {
         var zone = response.Snapshot?.Policy.TimeZoneIdentifier ?? TimeZoneInfo.Local.Id;
-        var running = response.SafetyReleaseUntil is { } until && until > DateTimeOffset.UtcNow;
+        var running = response.SafetyReleaseUntil is { } until && until > (response.Snapshot?.ServerTime ?? DateTimeOffset.UtcNow);
         StatusText.Text = response.SafetyReleaseEndedByParent
             ? GatesCopy.SafetyReleaseEndedByParent
             : running ? GatesCopy.SafetyReleaseReceipt(response.SafetyReleaseUntil!.Value, zone, response.SafetyReleasePending)
