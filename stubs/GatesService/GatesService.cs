@@ -7,8 +7,9 @@ namespace Gates.Stubs;
 
 /// <summary>
 /// The stand-in for the Time Gates Windows service (see Program.cs). Its state is the file's LocalResponse;
-/// the snapshot in it is held as the core's <see cref="DashboardSnapshot"/>, its clock is the
-/// snapshot's <c>serverTime</c>, and the decision is always worked out, never read from the file.
+/// the snapshot in it is held as the core's <see cref="DashboardSnapshot"/>, its clock starts at the
+/// snapshot's <c>serverTime</c> when the file is read and runs on with real time, and the decision is
+/// always worked out, never read from the file.
 /// What a message changes lives in memory until the file is written again.
 /// </summary>
 public sealed class GatesService(string statePath, string pipeName = GatesService.PipeName)
@@ -26,26 +27,33 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
     private JsonObject _state = new();
     private DashboardSnapshot? _snapshot;
     private DateTime _stateWritten;
+    private TimeSpan _clockAhead;
 
     public async Task RunAsync(CancellationToken cancellationToken)
     {
         Log(LogSeverity.Information, $"Serving the pipe {pipeName} from {_statePath}");
+        // The next instance listens before the connected one is served: on Linux, disposing the only
+        // instance closes the socket, and a client connecting then is reset.
+        var pipe = NewInstance();
         while (!cancellationToken.IsCancellationRequested)
         {
-            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 await pipe.WaitForConnectionAsync(cancellationToken);
             }
             catch (OperationCanceledException)
             {
-                await pipe.DisposeAsync();
                 break;
             }
-            _ = ServeAsync(pipe);
+            var connected = pipe;
+            pipe = NewInstance();
+            _ = ServeAsync(connected);
         }
+        await pipe.DisposeAsync();
     }
+
+    private NamedPipeServerStream NewInstance() => new(pipeName, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private async Task ServeAsync(NamedPipeServerStream pipe)
     {
@@ -72,11 +80,12 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
         try
         {
             Reload();
+            _snapshot = _snapshot?.At(DateTimeOffset.UtcNow + _clockAhead);
             var request = JsonNode.Parse(line) as JsonObject ?? throw new JsonException("A request is one JSON object");
             var command = Field<string>(request, "command");
             Log(LogSeverity.Information, "command " + command);
             if (command is "checkChore" or "snooze" or "safetyRelease" or "notifyParent" or "reminderPlan" or "allowedApps"
-                    or "rejectParentSignIn"
+                    or "rejectParentSignIn" or "addOwnTask" or "archiveOwnTask"
                 && _snapshot is null)
             {
                 return Failed("This PC is not paired.");
@@ -89,9 +98,8 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
                 "safetyRelease" => StartSafetyRelease(_snapshot!),
                 "notifyParent" => NotifyParent(_snapshot!, request),
                 "reminderPlan" => SaveReminderPlan(_snapshot!, request),
-                "addOwnTask" => SendTask.Read(JsonSerializer.SerializeToElement(request)) is null
-                    ? Failed("The task could not be read.")
-                    : Ok(),
+                "addOwnTask" => AddOwnTask(_snapshot!, SendTask.Read(JsonSerializer.SerializeToElement(request))),
+                "archiveOwnTask" => ArchiveOwnTask(_snapshot!, Field<string>(request, "id")),
                 "chorePhoto" => _state["chorePhoto"]?["id"]?.GetValue<string>() == Field<string>(request, "choreId")
                     ? Ok("chorePhoto")
                     : Ok(),
@@ -101,8 +109,9 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
                     ? Protect(ProtectionMode.TestingDisabled, new PasswordScreenTimeOff(_snapshot?.ServerTime ?? DateTimeOffset.UtcNow, null, null))
                     : Failed("That password is not right."),
                 "screenTimeOn" => Protect(ProtectionMode.Active, null),
+                "webSignIn" => With(Ok(), "webSignInUrl", "https://portal.example/web-sign-in/" + Guid.NewGuid().ToString("N")),
                 // The family server, Windows updates, the web console and the desktop's supervisor are not here.
-                "archiveOwnTask" or "webSignIn" or "refresh" or "installUpdate" or "checkForUpdates" or "feedback"
+                "refresh" or "installUpdate" or "checkForUpdates" or "feedback"
                     or "startPairing" or "websiteCode" or "desktopReady" or "desktopRestart" or "sessionEnding" => Ok(),
                 "log" => With(Ok(), "log", RollingLog.Excerpt(_log,
                     DateTimeOffset.UtcNow.AddHours(-(Field<int?>(request, "hours") ?? 168)),
@@ -223,6 +232,29 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
         return Ok();
     }
 
+    /// <summary>The task as the family server would hand it back: one of the kid's own, due at its time
+    /// today or at the start of today's zone it is due before.</summary>
+    private JsonObject AddOwnTask(DashboardSnapshot snapshot, OwnTaskRequest? task)
+    {
+        if (task is null) return Failed("The task could not be read.");
+        var due = task.DueTime is { } clock
+            ? PolicyTime.At(snapshot.DateKey, clock, snapshot.Policy.TimeZoneIdentifier)
+            : snapshot.Policy.Windows.FirstOrDefault(window => window.Zone == task.DueZone && window.DateKey == snapshot.DateKey)?.Start
+                ?? snapshot.ServerTime;
+        _snapshot = snapshot with
+        {
+            Chores = [.. snapshot.Chores, new ChoreOccurrence(task.Id, task.Title, due) { Zone = task.DueZone ?? "", AddedByKid = true }],
+        };
+        return Ok();
+    }
+
+    private JsonObject ArchiveOwnTask(DashboardSnapshot snapshot, string? id)
+    {
+        if (!snapshot.Chores.Any(chore => chore.AddedByKid && chore.Id == id)) return Failed("That is not a task you added.");
+        _snapshot = snapshot with { Chores = [.. snapshot.Chores.Where(chore => !(chore.AddedByKid && chore.Id == id))] };
+        return Ok();
+    }
+
     private JsonObject AllowedApps(DashboardSnapshot stored, AppChoiceCandidate[] candidates)
     {
         var snapshot = stored.At(stored.ServerTime);
@@ -240,7 +272,8 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
 
     private JsonObject RejectParentSignIn(DashboardSnapshot snapshot, string? pairingId)
     {
-        if (snapshot.ParentSignIn?.PairingId == pairingId) _snapshot = snapshot with { ParentSignIn = null };
+        if (snapshot.ParentSignIn is not { } signIn || signIn.PairingId != pairingId) return Failed("No parent is signing in with that pairing.");
+        _snapshot = snapshot with { ParentSignIn = null };
         return Ok();
     }
 
@@ -267,6 +300,7 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
             var state = JsonNode.Parse(File.ReadAllText(_statePath)) as JsonObject
                 ?? throw new JsonException("The state is not a JSON object");
             _snapshot = state["snapshot"].Deserialize<DashboardSnapshot>(Json);
+            _clockAhead = (_snapshot?.ServerTime ?? DateTimeOffset.UtcNow) - DateTimeOffset.UtcNow;
             _state = state;
             _stateWritten = written;
             Log(LogSeverity.Information, "Read the state from " + _statePath);
