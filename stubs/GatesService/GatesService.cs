@@ -28,6 +28,7 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
     private DashboardSnapshot? _snapshot;
     private DateTime _stateWritten;
     private TimeSpan _clockAhead;
+    private readonly HashSet<long> _relayAnswered = [];
 
     public async Task RunAsync(CancellationToken cancellationToken)
     {
@@ -117,6 +118,7 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
                     DateTimeOffset.UtcNow.AddHours(-(Field<int?>(request, "hours") ?? 168)),
                     Field<bool>(request, "errorsOnly"), Field<int?>(request, "maxBytes") ?? 256 * 1024)),
                 "usage" => Count(Field<string>(request, "feature")),
+                "relayResult" => RelayResult(request),
                 "pillPositions" => Ok("pillPositions"),
                 "vocabulary" => Ok("vocabulary", "vocabularyTag", "vocabularyLanguage"),
                 _ => Failed($"Unknown command: {command ?? "(none)"}"),
@@ -148,6 +150,8 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
             answer["decision"] = JsonSerializer.SerializeToNode(
                 PolicyEvaluator.Evaluate(snapshot, Cluster, Mode, ReleaseUntil), Json);
         }
+        answer["relayCommand"] = (_state["relayCommands"] as JsonArray ?? [])
+            .FirstOrDefault(command => command is JsonObject relay && !_relayAnswered.Contains(Field<long>(relay, "sequence")))?.DeepClone();
         return answer;
     }
 
@@ -274,6 +278,16 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
     {
         if (snapshot.ParentSignIn is not { } signIn || signIn.PairingId != pairingId) return Failed("No parent is signing in with that pairing.");
         _snapshot = snapshot with { ParentSignIn = null };
+        return Ok();
+    }
+
+    /// <summary>Records a relay command's result or error; its command is not handed out again, even after the file is read anew.</summary>
+    private JsonObject RelayResult(JsonObject request)
+    {
+        var sequence = Field<long>(request, "sequence");
+        _relayAnswered.Add(sequence);
+        Log(request["error"] is null ? LogSeverity.Information : LogSeverity.Warning,
+            $"relay {sequence}: " + (request["result"] ?? request["error"])?.ToJsonString(Json));
         return Ok();
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Gates.Core;
+using Gates.Desktop.Testing;
 
 namespace Gates.Desktop;
 
@@ -75,6 +76,10 @@ public sealed record LocalResponse(
 
     /// <summary>Screen time totals for the parent's Screen Time view.</summary>
     public ScreenTimeTotals? ScreenTime { get; init; }
+
+    /// <summary>The testing relay's next command for this PC; its outcome goes back with
+    /// <c>relayResult</c>.</summary>
+    public RelayCommand? RelayCommand { get; init; }
 
     /// <summary>
     /// True when this response signs a different account in or out than the

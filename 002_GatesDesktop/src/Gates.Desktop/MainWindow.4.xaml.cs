@@ -5,6 +5,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Gates.Core;
+using Gates.Desktop.Testing;
 using WinForms = System.Windows.Forms;
 
 namespace Gates.Desktop;
@@ -59,6 +60,7 @@ public partial class MainWindow
             _serviceUnavailable = false;
             if (revision != _foregroundRevision) return;
             _lastForeground = foreground;
+            RunRelayCommand(response.RelayCommand);
             await ShowResponseAsync(response);
         }
         finally
@@ -692,6 +694,29 @@ public partial class MainWindow
         TestingHeading.Text = app.Testing.IsRunning || app.RelayTesting.IsRunning
             ? GatesCopy.DeveloperTesting
             : GatesCopy.TestingHeading;
+    }
+
+    // A relay command not run yet runs beside the refresh (a capture may take seconds), and its
+    // result, or why it was refused, goes back to the service.
+    private void RunRelayCommand(RelayCommand? command)
+    {
+        if (command is null || command.Sequence == _relaySequence) return;
+        _relaySequence = command.Sequence;
+        var relay = ((App)Application.Current).RelayTesting;
+        _ = Task.Run(async () =>
+        {
+            object outcome;
+            try
+            {
+                outcome = new { command = "relayResult", sequence = command.Sequence, result = await relay.ExecuteAsync(command, CancellationToken.None) };
+            }
+            catch (Exception error)
+            {
+                outcome = new { command = "relayResult", sequence = command.Sequence, error = error.Message };
+            }
+            try { await _pipe.SendAsync(outcome); }
+            catch (Exception error) { DesktopLog.Warning("Gates.Desktop.MainWindow", "A relay result could not reach the service", error); }
+        });
     }
 
     private void Feedback_Click(object sender, RoutedEventArgs e) => ShowBugReport("dashboard");

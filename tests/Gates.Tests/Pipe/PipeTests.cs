@@ -1,5 +1,7 @@
+using System.Text.Json.Nodes;
 using Gates.Core;
 using Gates.Desktop;
+using Gates.Desktop.Testing;
 using Gates.Stubs;
 
 namespace Gates.Tests.Pipe;
@@ -9,12 +11,14 @@ public sealed class PipeTests : IAsyncLifetime
 {
     private static readonly string SampleState = Path.Combine(AppContext.BaseDirectory, "sample-state.json");
     private readonly string _pipeName = "GatesTests" + Guid.NewGuid().ToString("N")[..12];
+    private readonly string _state = Path.GetTempFileName();
     private readonly CancellationTokenSource _stop = new();
     private Task _service = Task.CompletedTask;
 
     public Task InitializeAsync()
     {
-        _service = new GatesService(SampleState, _pipeName).RunAsync(_stop.Token);
+        File.Copy(SampleState, _state, true);
+        _service = new GatesService(_state, _pipeName).RunAsync(_stop.Token);
         return Task.CompletedTask;
     }
 
@@ -22,6 +26,7 @@ public sealed class PipeTests : IAsyncLifetime
     {
         _stop.Cancel();
         await _service;
+        File.Delete(_state);
     }
 
     [Fact]
@@ -64,6 +69,22 @@ public sealed class PipeTests : IAsyncLifetime
         Assert.Contains(withTask.Chores, chore => chore is { Id: "own-1", AddedByKid: true });
         Assert.DoesNotContain((await pipe.SendAsync(new { command = "snapshot" })).Snapshot!.Chores, chore => chore.Id == "own-1");
         Assert.False(rejected.Ok);
+    }
+
+    [Fact]
+    public async Task The_status_carries_a_relay_command_until_its_result_comes_back()
+    {
+        var state = JsonNode.Parse(File.ReadAllText(_state))!;
+        state["relayCommands"] = new JsonArray(new JsonObject { ["sequence"] = 7, ["action"] = "log" });
+        File.WriteAllText(_state, state.ToJsonString());
+        var pipe = new GatesPipeClient(_pipeName);
+
+        var command = (await pipe.SendAsync(new { command = "snapshot" })).RelayCommand;
+        var accepted = await pipe.SendAsync(new { command = "relayResult", sequence = 7L, result = new Dictionary<string, object?> { ["text"] = "the log" } });
+
+        Assert.Equal(new RelayCommand(7, "log"), command);
+        Assert.True(accepted.Ok);
+        Assert.Null((await pipe.SendAsync(new { command = "snapshot" })).RelayCommand);
     }
 
     [Fact]

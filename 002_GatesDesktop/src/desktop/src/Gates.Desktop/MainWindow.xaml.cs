@@ -59,6 +59,7 @@ public partial class MainWindow : Window
     private bool _restartWatcherUnavailable;
     private bool _quitting;
     private bool _readyAnnounced;
+    private long? _relaySequence;
     private StatusBand _band;
     private DashboardSnapshot? _renderedSnapshot;
     private bool _narrow;
