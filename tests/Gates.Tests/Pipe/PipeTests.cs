@@ -1,5 +1,7 @@
+using System.Text.Json.Nodes;
 using Gates.Core;
 using Gates.Desktop;
+using Gates.Desktop.Testing;
 using Gates.Stubs;
 
 namespace Gates.Tests.Pipe;
@@ -9,12 +11,14 @@ public sealed class PipeTests : IAsyncLifetime
 {
     private static readonly string SampleState = Path.Combine(AppContext.BaseDirectory, "sample-state.json");
     private readonly string _pipeName = "GatesTests" + Guid.NewGuid().ToString("N")[..12];
+    private readonly string _state = Path.GetTempFileName();
     private readonly CancellationTokenSource _stop = new();
     private Task _service = Task.CompletedTask;
 
     public Task InitializeAsync()
     {
-        _service = new GatesService(SampleState, _pipeName).RunAsync(_stop.Token);
+        File.Copy(SampleState, _state, true);
+        _service = new GatesService(_state, _pipeName).RunAsync(_stop.Token);
         return Task.CompletedTask;
     }
 
@@ -22,6 +26,7 @@ public sealed class PipeTests : IAsyncLifetime
     {
         _stop.Cancel();
         await _service;
+        File.Delete(_state);
     }
 
     [Fact]
@@ -33,6 +38,53 @@ public sealed class PipeTests : IAsyncLifetime
         Assert.Equal("Sam", response.Snapshot!.KidName);
         Assert.Equal("feed-cat", response.Snapshot.ChoreHolding("play")?.Id);
         Assert.Equal(GateReason.Chores, response.Decision!.Reason);
+    }
+
+    [Fact]
+    public async Task SendAsync_gets_every_answer_in_parallel_and_in_turn()
+    {
+        var pipe = new GatesPipeClient(_pipeName);
+
+        var parallel = await Task.WhenAll(Enumerable.Range(0, 40).Select(_ => pipe.SendAsync(new { command = "snapshot" })));
+        for (var i = 0; i < 300; i++) Assert.True((await pipe.SendAsync(new { command = "snapshot" })).Ok);
+
+        Assert.All(parallel, response => Assert.True(response.Ok));
+    }
+
+    [Fact]
+    public async Task The_status_runs_its_clock_signs_in_and_keeps_own_tasks()
+    {
+        var pipe = new GatesPipeClient(_pipeName);
+        var first = await pipe.SendAsync(new { command = "snapshot" });
+        await Task.Delay(50);
+        var signIn = await pipe.SendAsync(new { command = "webSignIn" });
+        var added = await pipe.SendAsync(new { command = "addOwnTask", id = "own-1", title = "Tidy desk", dueTime = "17:00", dueZone = (string?)null, requestId = "1" });
+        var withTask = (await pipe.SendAsync(new { command = "snapshot" })).Snapshot!;
+        var archived = await pipe.SendAsync(new { command = "archiveOwnTask", id = "own-1", requestId = "2" });
+        var rejected = await pipe.SendAsync(new { command = "rejectParentSignIn", pairingId = "not-signing-in" });
+
+        Assert.True(withTask.ServerTime > first.Snapshot!.ServerTime);
+        Assert.True(WebNavigation.IsTrustedTempoOrigin(new Uri(signIn.WebSignInUrl!)));
+        Assert.True(added.Ok && archived.Ok);
+        Assert.Contains(withTask.Chores, chore => chore is { Id: "own-1", AddedByKid: true });
+        Assert.DoesNotContain((await pipe.SendAsync(new { command = "snapshot" })).Snapshot!.Chores, chore => chore.Id == "own-1");
+        Assert.False(rejected.Ok);
+    }
+
+    [Fact]
+    public async Task The_status_carries_a_relay_command_until_its_result_comes_back()
+    {
+        var state = JsonNode.Parse(File.ReadAllText(_state))!;
+        state["relayCommands"] = new JsonArray(new JsonObject { ["sequence"] = 7, ["action"] = "log" });
+        File.WriteAllText(_state, state.ToJsonString());
+        var pipe = new GatesPipeClient(_pipeName);
+
+        var command = (await pipe.SendAsync(new { command = "snapshot" })).RelayCommand;
+        var accepted = await pipe.SendAsync(new { command = "relayResult", sequence = 7L, result = new Dictionary<string, object?> { ["text"] = "the log" } });
+
+        Assert.Equal(new RelayCommand(7, "log"), command);
+        Assert.True(accepted.Ok);
+        Assert.Null((await pipe.SendAsync(new { command = "snapshot" })).RelayCommand);
     }
 
     [Fact]
