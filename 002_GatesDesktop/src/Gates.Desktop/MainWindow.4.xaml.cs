@@ -182,11 +182,13 @@ public partial class MainWindow
         var due = snapshot.Chores.FirstOrDefault(chore => chore.IsOutstanding && chore.IsDueForReminder);
         if (response.ProtectionMode == ProtectionMode.TestingDisabled && response.PasswordOff is { } off)
             _indicators.UpdateReturn(snapshot, off, cluster);
-        else if (due is not null && WarningLadder.ChoreCountdown(
-                     snapshot.Policy, snapshot.Current, snapshot.Chores, snapshot.ServerTime) is null)
+        else if (due is not null && (response.ProtectionMode != ProtectionMode.Active || WarningLadder.ChoreCountdown(
+                     snapshot.Policy, snapshot.Current, snapshot.Chores, snapshot.ServerTime) is null))
             _indicators.UpdateChoreReminder(snapshot, due, snapshot.Policy.DontBlock);
-        else
+        else if (response.ProtectionMode == ProtectionMode.Active)
             _indicators.Update(snapshot, cluster, response.SnoozeUntil, remindersOnly: snapshot.Policy.DontBlock);
+        else
+            _indicators.Hide(forgetCountdown: true);
     }
 
     // Reminder, reopened-chore, bounty and sent-task balloons; each is announced once.

@@ -766,8 +766,9 @@ public sealed class IndicatorController(
         FlashVisibleWarning();
     }
 
-    public void Hide()
+    public void Hide(bool forgetCountdown = false)
     {
+        if (forgetCountdown) _lastCountdown = null; // a close that will not come is not announced later
         HideBorder();
         _tile?.Hide();
         if (_previewTimer == null) _pill?.Hide();
