@@ -43,8 +43,7 @@ public class StatusBandTests
     {
         var snapshot = Snapshot(At("16:00")) with { Current = Status(At("16:00"), ("video", 25), ("__windowsTotal", 50)) };
         var lines = StatusBands.Budgets(snapshot, ProtectionMode.Active);
-        Assert.Equal(new BudgetLine("windows", 70, 120, false), lines[0]);
-        Assert.Equal(new BudgetLine("video", 15, 40, false), lines.Single(line => line.Cluster == "video"));
+        Assert.Equal([new BudgetLine("windows", 70, 120, false), new BudgetLine("video", 15, 40, false)], lines);
         Assert.True(StatusBands.Budgets(snapshot, ProtectionMode.TestingDisabled)[1].NotCounting);
         Assert.Equal(["play", "video", "create", "essentials"], StatusBands.OpenForUse(snapshot));
         Assert.Equal(["school", "essentials"], StatusBands.OpenForUse(Snapshot(At("07:30"))));

@@ -118,6 +118,7 @@ public static class StatusBands
             .Where(group => !Groups.IsRetired(group))
             .Select(policy.Pool)
             .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Where(pool => policy.Limit(window.DateKey, pool) is { NoLimit: false })
             .OrderBy(Order)
             .Select(pool =>
             {
