@@ -24,7 +24,7 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         UsePalette();
         Appearance.Changed += (_, _) => UsePalette();
-        SystemEvents.UserPreferenceChanged += (_, _) => Dispatcher.BeginInvoke(UsePalette);
+        SystemEvents.UserPreferenceChanged += (_, _) => Dispatcher.BeginInvoke(Appearance.WindowsChanged);
         // Its timer and first refresh start once it has loaded.
         MainWindow = new MainWindow();
         MainWindow.Show();
@@ -77,6 +77,12 @@ public sealed class AppAppearance
     {
         _picked = true;
         Use(choice);
+    }
+
+    /// <summary>Windows switched light or dark: "Match Windows" follows it.</summary>
+    public void WindowsChanged()
+    {
+        if (Choice == SystemChoice) Changed?.Invoke(this, EventArgs.Empty);
     }
 
     private void Use(string choice)
