@@ -59,7 +59,7 @@ internal sealed class DirectCompositionBorder : IDisposable
         finally { Marshal.Release(dxgi); }
         Check(Method<CreateTarget>(_composition, 6)(_composition, _window.Handle, 1, out _target));
         Check(Method<CreateObject>(_composition, 7)(_composition, out _visual));
-        Check(Method<CreateSurface>(_composition, 9)(_composition, (uint)bounds.Width, (uint)bounds.Height,
+        Check(Method<CreateVirtualSurface>(_composition, 9)(_composition, (uint)bounds.Width, (uint)bounds.Height,
             FormatB8G8R8A8, AlphaPremultiplied, out _surface));
         Check(Method<WithObject>(_visual, 15)(_visual, _surface));       // SetContent
         Check(Method<WithObject>(_target, 3)(_target, _visual));         // SetRoot
@@ -151,7 +151,7 @@ internal sealed class DirectCompositionBorder : IDisposable
     private delegate int NoArguments(nint self);
     private delegate int CreateTarget(nint self, nint window, int topmost, out nint target);
     private delegate int CreateObject(nint self, out nint created);
-    private delegate int CreateSurface(nint self, uint width, uint height, int format, int alphaMode, out nint surface);
+    private delegate int CreateVirtualSurface(nint self, uint width, uint height, int format, int alphaMode, out nint surface);
     private delegate int WithObject(nint self, nint other);
     private delegate int Trim(nint self, nint rectangles, uint count);
     private delegate int BeginDraw(nint self, ref Rect update, ref Guid id, out nint updateObject, out Point offset);
