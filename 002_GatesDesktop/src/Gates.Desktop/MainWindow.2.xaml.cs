@@ -136,6 +136,8 @@ public partial class MainWindow : Window
                 countCaption = band.CountCaption,
                 note = band.Note,
                 offersRestart = band.OffersRestart,
+                restart = GatesCopy.RestartTempo,
+                turnOn = GatesCopy.PcTurnOnNow,
                 offersTurnOn = band.OffersTurnOn
             },
             sections = sectionModels,
@@ -150,6 +152,8 @@ public partial class MainWindow : Window
             },
             status,
             actionStatus = ActionStatusText.Text,
+            feedback = GatesCopy.FeedbackButton,
+            settings = GatesCopy.SettingsAndTroubleshooting,
             parentSignIn = snapshot.ParentSignIn is { } parentSignIn
                 ? new
                 {

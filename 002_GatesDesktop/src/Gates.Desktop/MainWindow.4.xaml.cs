@@ -387,9 +387,9 @@ public partial class MainWindow
         if (!response.Ok) throw new InvalidOperationException(response.Error ?? GatesCopy.CannotRefreshRules);
     }
 
-    private Task OpenBountiesAsync() => OpenChecklistAsync(null, WebNavigation.BountiesPage, "Bounties");
+    private Task OpenBountiesAsync() => OpenChecklistAsync(null, WebNavigation.BountiesPage, GatesCopy.BountyBoard);
 
-    private Task OpenBankAsync() => OpenChecklistAsync(null, WebNavigation.BankPage, "Bank");
+    private Task OpenBankAsync() => OpenChecklistAsync(null, WebNavigation.BankPage, GatesCopy.YourBank);
 
     // The kid's own site, signed in, in the default browser.
     private async Task OpenChildWebsiteAsync()

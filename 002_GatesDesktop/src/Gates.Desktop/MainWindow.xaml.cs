@@ -44,6 +44,7 @@ public partial class MainWindow : Window
         SettingsText.Text = GatesCopy.SettingsAndTroubleshooting;
         AutomationProperties.SetName(SettingsPanel, GatesCopy.SettingsAndTroubleshooting);
         SettingsTitle.Text = GatesCopy.SettingsAndTroubleshooting;
+        SettingsCloseButton.Content = GatesCopy.Close;
         InitializeSettingsTabs();
         FitToWorkArea();
         BorderHeading.Text = GatesCopy.BorderHeading;
