@@ -422,7 +422,6 @@ public partial class MainWindow
     private async Task TurnScreenTimeOffAsync(Window owner)
     {
         if (AskPassword(owner) is not { } password) return;
-        if (!TestingAccess.CanDisable(password)) throw new InvalidOperationException("That password is not right.");
         var response = await _pipe.SendAsync(new { command = "screenTimeOff", password });
         if (!response.Ok) throw new InvalidOperationException(response.Error ?? "PC control could not be turned off. Try again.");
         ActionStatusText.Text = GatesCopy.PcReceiptOff;

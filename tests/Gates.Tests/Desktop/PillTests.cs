@@ -8,13 +8,13 @@ public class PillTests
     [Fact]
     public void The_pill_goes_where_it_was_left_else_where_the_service_suggests_else_top_centre()
     {
-        var seeds = PillPlacement.Parse(Encoding.UTF8.GetBytes("""{ "game.exe": { "centreX": 1.5, "top": 0.5 }, "bad": null }"""));
-        Assert.Equal(new PillSpot(1, 0.5), Assert.Single(seeds!).Value);
+        var seeds = PillPlacement.Parse(Encoding.UTF8.GetBytes("""{ "game.exe": { "centreX": 0.8, "top": 0.5 }, "bad": null }"""));
+        Assert.Equal(new PillSpot(0.8, 0.5), Assert.Single(seeds!).Value);
         Assert.Null(PillPlacement.Parse(Encoding.UTF8.GetBytes("not json")));
         PillPlacement.UseSeeds(seeds!);
         var left = new Dictionary<string, PillSpot> { ["GAME.EXE"] = new(0.2, 0.3) };
         Assert.Equal(new PillSpot(0.2, 0.3), PillPlacement.For("GAME.EXE", left));
-        Assert.Equal(new PillSpot(1, 0.5), PillPlacement.For("Game.exe", left));
+        Assert.Equal(new PillSpot(0.8, 0.5), PillPlacement.For("Game.exe", left));
         Assert.Equal(PillSpot.Default, PillPlacement.For(null, left));
         Assert.Equal((1720.0, 1040.0), PillPlacement.Place(new PillSpot(1, 1), 0, 0, 1920, 1080, 200, 40));
         Assert.Equal((2300.0, 540.0), PillPlacement.Place(PillPlacement.SpotAt(2300, 540, 1920, 0, 1920, 1080, 200), 1920, 0, 1920, 1080, 200, 40));

@@ -23,7 +23,7 @@ public sealed class UiTestSession
 
     public DateTimeOffset? ExpiresAt { get; private set; }
 
-    public async Task StartAsync(string mailbox, IPAddress address, DateTimeOffset? expiresAt)
+    public async Task StartAsync(string mailbox, IPAddress address, DateTimeOffset expiresAt)
     {
         Stop();
         var sessionId = RandomNumberGenerator.GetHexString(32, lowercase: true);
@@ -47,10 +47,7 @@ public sealed class UiTestSession
         (server, session, Mailbox, SessionId, Address, ExpiresAt) =
             (started, cancellation, mailbox, sessionId, address, expiresAt);
         _ = new UiTestMailbox(mailbox, sessionId).RunAsync(cancellation.Token);
-        if (expiresAt is { } at)
-        {
-            _ = ExpireAsync(at - DateTimeOffset.UtcNow, cancellation.Token);
-        }
+        _ = ExpireAsync(expiresAt - DateTimeOffset.UtcNow, cancellation.Token);
         StateChanged?.Invoke();
     }
 

@@ -81,7 +81,7 @@ internal static class UiTestActions
                 window.Width = step.Width!.Value;
                 window.Height = step.Height!.Value;
                 return Write(directory, name, new { width = window.Width, height = window.Height });
-            case "back" or "dismiss":
+            case "dismiss":
                 window.Close();
                 return Write(directory, name, new { done = true });
             case "read" when step.Target is null:

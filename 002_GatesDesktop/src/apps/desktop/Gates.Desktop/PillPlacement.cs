@@ -27,8 +27,8 @@ internal static class PillPlacement
         {
             if (JsonSerializer.Deserialize<Dictionary<string, PillSpot>>(utf8Json, Json) is not { } spots) return null;
             return spots
-                .Where(item => item.Value is { } spot && double.IsFinite(spot.CentreX) && double.IsFinite(spot.Top))
-                .ToDictionary(item => item.Key, item => item.Value.Clamped(), StringComparer.OrdinalIgnoreCase);
+                .Where(item => item.Value is not null)
+                .ToDictionary(item => item.Key, item => item.Value, StringComparer.OrdinalIgnoreCase);
         }
         catch (JsonException)
         {
