@@ -185,11 +185,13 @@ public partial class MainWindow
         var due = snapshot.Chores.FirstOrDefault(chore => chore.IsOutstanding && chore.IsDueForReminder);
         if (response.ProtectionMode == ProtectionMode.TestingDisabled && response.PasswordOff is { } off)
             _indicators.UpdateReturn(snapshot, off, cluster);
-        else if (due is not null && WarningLadder.ChoreCountdown(
-                     snapshot.Policy, snapshot.Current, snapshot.Chores, snapshot.ServerTime) is null)
+        else if (due is not null && (response.ProtectionMode != ProtectionMode.Active || WarningLadder.ChoreCountdown(
+                     snapshot.Policy, snapshot.Current, snapshot.Chores, snapshot.ServerTime) is null))
             _indicators.UpdateChoreReminder(snapshot, due, snapshot.Policy.DontBlock);
-        else
+        else if (response.ProtectionMode == ProtectionMode.Active)
             _indicators.Update(snapshot, cluster, response.SnoozeUntil, remindersOnly: snapshot.Policy.DontBlock);
+        else
+            _indicators.Hide(forgetCountdown: true);
     }
 
     // Reminder, reopened-chore, bounty and sent-task balloons; each is announced once.
@@ -388,9 +390,9 @@ public partial class MainWindow
         if (!response.Ok) throw new InvalidOperationException(response.Error ?? GatesCopy.CannotRefreshRules);
     }
 
-    private Task OpenBountiesAsync() => OpenChecklistAsync(null, WebNavigation.BountiesPage, "Bounties");
+    private Task OpenBountiesAsync() => OpenChecklistAsync(null, WebNavigation.BountiesPage, GatesCopy.BountyBoard);
 
-    private Task OpenBankAsync() => OpenChecklistAsync(null, WebNavigation.BankPage, "Bank");
+    private Task OpenBankAsync() => OpenChecklistAsync(null, WebNavigation.BankPage, GatesCopy.YourBank);
 
     // The kid's own site, signed in, in the default browser.
     private async Task OpenChildWebsiteAsync()
@@ -423,7 +425,6 @@ public partial class MainWindow
     private async Task TurnScreenTimeOffAsync(Window owner)
     {
         if (AskPassword(owner) is not { } password) return;
-        if (!TestingAccess.CanDisable(password)) throw new InvalidOperationException("That password is not right.");
         var response = await _pipe.SendAsync(new { command = "screenTimeOff", password });
         if (!response.Ok) throw new InvalidOperationException(response.Error ?? "PC control could not be turned off. Try again.");
         ActionStatusText.Text = GatesCopy.PcReceiptOff;
