@@ -308,9 +308,11 @@ public partial class MainWindow : Window
         UpdatePanel.Visibility = update is null ? Visibility.Collapsed : Visibility.Visible;
         if (update is null) return;
         if (now >= _updateErrorUntil)
+        {
             UpdateText.Text = GatesCopy.UpdateBanner(update, now);
-        if (_restartWatcherUnavailable && now >= _updateErrorUntil)
-            UpdateText.Text += " Restart Time Gates after the update completes.";
+            if (_restartWatcherUnavailable)
+                UpdateText.Text += " Restart Time Gates after the update completes.";
+        }
         InstallUpdateButton.Content = GatesCopy.UpdateNow;
         InstallUpdateButton.Visibility = update.Phase == WindowsUpdatePhase.ReadyForInstall ? Visibility.Visible : Visibility.Collapsed;
         // Arm the watcher once per notice, not on every refresh.
