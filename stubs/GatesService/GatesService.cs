@@ -169,7 +169,7 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
     private JsonObject Snooze(DashboardSnapshot snapshot)
     {
         var now = snapshot.ServerTime;
-        var current = snapshot.At(now).Current;
+        var current = snapshot.Current;
         if (current.SnoozesRemaining <= 0 || SnoozeRules.Opportunity(current, Cluster, now, snapshot.Policy) is not { } context)
         {
             return Failed("No snooze is offered right now.");
@@ -206,7 +206,7 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
     private JsonObject NotifyParent(DashboardSnapshot snapshot, JsonObject request)
     {
         var now = snapshot.ServerTime;
-        var current = snapshot.At(now).Current;
+        var current = snapshot.Current;
         var ask = new NotifyParentAsk(
             Field<int?>(request, "minutes"),
             (Field<string[]>(request, "reasons") ?? []).Select(NotifyParentAsk.ParseReason).OfType<NotifyReason>().ToArray(),
@@ -259,9 +259,8 @@ public sealed class GatesService(string statePath, string pipeName = GatesServic
         return Ok();
     }
 
-    private JsonObject AllowedApps(DashboardSnapshot stored, AppChoiceCandidate[] candidates)
+    private JsonObject AllowedApps(DashboardSnapshot snapshot, AppChoiceCandidate[] candidates)
     {
-        var snapshot = stored.At(stored.ServerTime);
         var allowed = AppChoicePolicy.Allowed(candidates, AppClassifier.FromStatus(JsonSerializer.SerializeToElement(_state)),
             snapshot.Current, snapshot.ServerTime, Mode, snapshot.Policy, ReleaseUntil);
         return With(Ok(), "allowedApps", JsonSerializer.SerializeToNode(allowed, Json));

@@ -2,7 +2,8 @@
 // named pipe the desktop talks to (GatesScreenTime unless another name is given), one JSON line in
 // and one LocalResponse JSON line back per connection, from a state file in the shape of a
 // LocalResponse that a person may edit while the desktop runs. It has no family server, no Windows
-// updates and no web console: what needs them is answered Ok with nothing more.
+// updates and no web console: what needs them is answered Ok with nothing more (a sign-in asks for an
+// address on portal.example, which leads nowhere).
 //
 //     dotnet run --project stubs/GatesService -- stubs/GatesService/sample-state.json [pipe name]
 using Gates.Stubs;

@@ -135,8 +135,8 @@ internal sealed class OwnPlanController
             WindowState = WindowState.Maximized,
             Topmost = true,
             ShowInTaskbar = false,
-            Background = Paint("Paper"),
-            Foreground = Paint("Ink"),
+            Background = DashboardRows.Paint("Paper"),
+            Foreground = DashboardRows.Paint("Ink"),
             FontFamily = (FontFamily)Application.Current.Resources["UiFont"],
             Content = content,
         };
@@ -163,7 +163,7 @@ internal sealed class OwnPlanController
     {
         Text = text,
         FontSize = size,
-        Foreground = Paint(brush),
+        Foreground = DashboardRows.Paint(brush),
         TextWrapping = TextWrapping.Wrap,
     };
 
@@ -173,8 +173,6 @@ internal sealed class OwnPlanController
         Style = (Style)Application.Current.Resources[style],
         Margin = new Thickness(0, 0, 8, 8),
     };
-
-    private static Brush Paint(string key) => (Brush)Application.Current.Resources[key];
 
     private static OwnPlanChoices Load()
     {

@@ -103,7 +103,14 @@ public sealed record DashboardSnapshot(
         {
             if (window?.PolicyGateReason is not GateReason.Chores || window.UnderlyingPostures is not { } underlying) return window;
             lifted = true;
-            return window with { Postures = underlying, ShutClusters = [.. underlying.Where(item => !item.Value.IsOpen).Select(item => item.Key)], PolicyGateReason = null, GateMode = GateMode.Apps, ChoreWillHold = null };
+            return window with
+            {
+                Postures = underlying,
+                ShutClusters = [.. underlying.Where(item => !item.Value.IsOpen).Select(item => item.Key)],
+                PolicyGateReason = null,
+                GateMode = GateMode.Apps,
+                ChoreWillHold = null,
+            };
         }).ToArray();
         return lifted ? this with { Policy = Policy with { Windows = windows } } : this;
     }

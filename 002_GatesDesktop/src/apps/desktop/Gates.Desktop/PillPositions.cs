@@ -16,7 +16,7 @@ internal static class PillPositions
     public static void Save(string appKey, PillSpot spot)
     {
         var saved = _saved ??= Load();
-        saved[appKey] = spot.Clamped();
+        saved[appKey] = spot;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
