@@ -66,8 +66,8 @@ public sealed class RollingLog
         return new LogEntry(at.ToUniversalTime(), severity, visibleSource, visibleMessage, visibleDetail);
     }
 
-    public LogEntry Write(LogSeverity severity, string source, string message, string? detail = null) =>
-        Write(Prepare(severity, source, message, detail))!;
+    public LogEntry? Write(LogSeverity severity, string source, string message, string? detail = null) =>
+        Write(Prepare(severity, source, message, detail));
 
     /// <summary>Writes the line, or returns null when it is a repeat of the line just before it.</summary>
     public LogEntry? Write(LogEntry entry)

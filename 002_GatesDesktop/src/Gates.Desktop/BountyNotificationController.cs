@@ -31,7 +31,8 @@ internal sealed class BountyNotificationController
     public BountyNotice? Update(IReadOnlyList<BountyNotice> notices, DateTimeOffset now, bool showAlert = true)
     {
         var newNotices = notices.Where(notice => !_receipts.ContainsKey(notice.Key)).ToArray();
-        var expired = _receipts.Where(item => now - item.Value > ReceiptLifetime).Select(item => item.Key).ToArray();
+        var expired = _receipts.Where(item => now - item.Value > ReceiptLifetime && notices.All(notice => notice.Key != item.Key))
+            .Select(item => item.Key).ToArray();
         foreach (var key in expired) _receipts.Remove(key);
         if (newNotices.Length == 0)
         {
@@ -41,7 +42,8 @@ internal sealed class BountyNotificationController
 
         foreach (var added in newNotices) _receipts[added.Key] = added.At;
         if (_receipts.Count > ReceiptLimit)
-            _receipts = _receipts.OrderByDescending(item => item.Value).Take(ReceiptLimit)
+            _receipts = _receipts.OrderByDescending(item => notices.Any(notice => notice.Key == item.Key))
+                .ThenByDescending(item => item.Value).Take(ReceiptLimit)
                 .ToDictionary(item => item.Key, item => item.Value, StringComparer.Ordinal);
         Save();
         if (!showAlert) return null;

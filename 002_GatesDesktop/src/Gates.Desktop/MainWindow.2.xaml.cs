@@ -393,8 +393,8 @@ public partial class MainWindow : Window
 
         ChoresPanel.Children.Clear();
         var moreText = sections.MoreLater > 0 ? GatesCopy.MoreChores(sections.MoreLater) : null;
-        // Compact layout: each Later chore on one row with a More link after
-        // it; the header and padding drop away.
+        // Compact layout: each Later chore on one row, the More link after
+        // the last; the header and padding drop away.
         if (_narrow && !sections.NothingDue)
         {
             foreach (var chore in sections.Later)
@@ -455,7 +455,7 @@ public partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap
         };
         detail.Inlines.Add(new Run(GatesCopy.LaterToday + " · " + LaterWhen(chore, snapshot.Policy.TimeZoneIdentifier)));
-        if (sections.MoreLater > 0)
+        if (sections.MoreLater > 0 && chore == sections.Later[^1])
         {
             detail.Inlines.Add(new Run(" · "));
             Hyperlink link = new(new Run($"and {sections.MoreLater} more"))

@@ -652,7 +652,7 @@ public partial class OverlayWindow : Window
                 _tickedSync = response.LastSyncedAt;
                 _response = response;
                 if (response.Decision is { Reason: not GateReason.None })
-                    Update(response, null);
+                    Update(response, _heldApp);
                 ChoreChecked?.Invoke(this, choreId);
             }
         }
@@ -919,10 +919,15 @@ public partial class OverlayWindow : Window
             dialog.QuitRequested += (_, _) => QuitRequested?.Invoke(this, EventArgs.Empty);
             dialog.ShowDialog();
             var refreshed = await _pipe.SendAsync(new { command = "snapshot" });
+            if (!refreshed.Ok)
+            {
+                MessageText.Text = refreshed.Error;
+                return;
+            }
             _response = refreshed;
             if (refreshed.Decision is not { Reason: not GateReason.None })
                 Hide();
-            else Update(refreshed);
+            else Update(refreshed, _heldApp);
         }
         catch (Exception exception) { MessageText.Text = exception.Message; }
         finally { _reporting = false; if (IsVisible) Activate(); }

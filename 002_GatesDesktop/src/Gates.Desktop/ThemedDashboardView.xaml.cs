@@ -193,6 +193,7 @@ public sealed partial class ThemedDashboardView : UserControl, IDisposable
 		if (_disposed || _failed)
 			return;
 		_failed = true;
+		Opacity = 1;
 		FailurePanel.Visibility = Visibility.Visible;
 		DesktopLog.Error("Gates.Desktop.ThemedDashboard", "The themed dashboard renderer failed", error);
 		RendererFailed?.Invoke(this, EventArgs.Empty);

@@ -241,7 +241,7 @@ public sealed class IndicatorController(
         }
         else if (snoozed && choreCountdown == null)
         {
-            var resumesAt = snoozeUntil!.Value;
+            var resumesAt = snapshot.Current.ActiveSnooze?.Until ?? snoozeUntil!.Value;
             countdown = countdown with
             {
                 Identity = countdown.Identity + "/snooze",

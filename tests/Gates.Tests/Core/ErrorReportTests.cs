@@ -46,6 +46,7 @@ public class ErrorReportTests
     [InlineData(null, """{ "retryAfterSeconds": 600.5 }""", 600.5)]
     [InlineData("soon", """{ "retryAfterSeconds": 30 }""", 60)]
     [InlineData("9999999", null, 90000)]
+    [InlineData(null, """{ "retryAfterSeconds": 1e300 }""", 90000)]
     [InlineData(null, "not json", 300)]
     public void The_retry_wait_is_between_a_minute_and_a_day(string? header, string? body, double seconds)
     {

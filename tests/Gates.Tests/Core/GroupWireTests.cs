@@ -46,6 +46,8 @@ public class GroupWireTests
     [InlineData("""{"clusterMaps":[{"cluster":"socialVideo","windowsExecutables":["a.exe","b.exe"]},{"cluster":"video","windowsExecutables":["b.exe"]}]}""",
         """{"clusterMaps":[{"cluster":"video","windowsExecutables":["b.exe","a.exe"]}]}""")]
     [InlineData("""{"groups":[{"id":"socialVideo"}],"groupRoles":{},"v":1}""", """{"v":1}""")]
+    [InlineData("""{"groups":[{"id":"social"},{"id":"video"}],"groupRoles":{},"currentGroup":"socialVideo"}""",
+        """{"groups":[{"id":"social"},{"id":"video"}],"groupRoles":{},"currentGroup":"video"}""")]
     [InlineData("""{"d":{"socialVideo":{"limit":30}}}""", """{"d":{"video":{"limit":30}}}""")]
     [InlineData("""{"d":{"socialVideo":{"noLimit":true}}}""", """{"d":{"social":{"noLimit":true},"video":{"noLimit":true}}}""")]
     public void Reading_from_a_legacy_server_splits_maps_pools_and_listings(string json, string expected)

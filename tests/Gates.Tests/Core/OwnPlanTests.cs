@@ -68,6 +68,9 @@ public class OwnPlanTests
         var outlook = OwnPlanRules.PauseOutlook(Plan, At("16:30"), At("16:55"));
         Assert.Equal((At("16:55"), "game", "game"), (outlook.Until, outlook.EndsDuring!.ZoneId, outlook.NextReminder!.ZoneId));
         Assert.Null(OwnPlanRules.PauseOutlook(Plan, At("16:30"), At("17:30")).EndsDuring);
+        var pausedAfterTheReminder = new OwnPlanChoices();
+        OwnPlanRules.Pause(pausedAfterTheReminder, At("16:42"));
+        Assert.Null(OwnPlanRules.ReminderDue(Plan, pausedAfterTheReminder, At("16:45")));
     }
 
     [Fact]

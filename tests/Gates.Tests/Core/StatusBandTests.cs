@@ -33,6 +33,7 @@ public class StatusBandTests
     {
         var off = new PasswordScreenTimeOff(At("15:00"), At("16:15"), At("16:30"));
         Assert.Equal("30:00", StatusBands.For(Snapshot(At("16:00")), ProtectionMode.TestingDisabled, passwordOff: off).Count);
+        Assert.Equal("26:30:00", StatusBands.For(Snapshot(At("16:00")), ProtectionMode.TestingDisabled, passwordOff: off with { ReturnAt = At("18:30", 4) }).Count);
         var held = StatusBands.For(Snapshot(At("07:30"), Chore("dishes", "07:10", "play"), Chore("bins", "07:20")), ProtectionMode.Active);
         Assert.Equal(BandTone.Held, held.Tone);
         Assert.Equal(["dishes"], held.HoldingChoreIds);

@@ -104,8 +104,6 @@ public sealed class GroupWire
                     json.Remove("groups");
                     json.Remove("groupRoles");
                 }
-
-                return;
             }
 
             foreach (var key2 in json.Select(pair => pair.Key).ToList())

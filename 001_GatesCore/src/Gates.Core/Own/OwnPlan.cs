@@ -26,7 +26,7 @@ public static class OwnPlanRules
             && now < window.End
             && !choices.Reminded.Contains(window.Key)
             && !choices.Done.Contains(window.Key)
-            && !PausedAt(choices, time));
+            && !PausedAt(choices, now));
 
     /// <summary>
     /// The next cover in this window that is due, on a Cover window, and not kept going or

@@ -151,7 +151,7 @@ public static class StatusBands
     }
 
     public static string Count(TimeSpan left) => left >= TimeSpan.FromHours(1)
-        ? left.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)
+        ? (int)left.TotalHours + left.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture)
         : left.ToString(@"mm\:ss", CultureInfo.InvariantCulture);
 
     private static string Words(string path) => Vocabulary.T(path);

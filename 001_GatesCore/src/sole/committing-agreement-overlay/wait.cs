@@ -177,7 +177,8 @@ public static class WarningLadder
             window.WarningStart < window.End &&
             now >= window.WarningStart)
         {
-            deadline = deadline is { } exhausted && window.End >= exhausted ? deadline : window.End;
+            if (deadline is not { } exhausted || window.End < exhausted)
+                (deadline, identity, reportedCluster) = (window.End, window.Id, cluster);
         }
         if (deadline is null)
         {

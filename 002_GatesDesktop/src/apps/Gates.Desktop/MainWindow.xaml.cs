@@ -527,6 +527,8 @@ public partial class MainWindow : Window
                 // An honest miss, not a transport failure or another chore's
                 // image: do not re-ask the service on every refresh.
                 _unreadableChorePhotoId = photo.Id;
+                _chorePhoto = null;
+                _chorePhotoImage = null;
             }
         }
         else

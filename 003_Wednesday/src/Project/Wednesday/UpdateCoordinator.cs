@@ -44,7 +44,8 @@ internal static class UpdateCoordinator {
     }
 
     internal static void StartResume(string directory, int desktopProcessId) {
-        if (Process.Start(ResumeStartInfo(directory, desktopProcessId)) is null) {
+        using Process? resume = Process.Start(ResumeStartInfo(directory, desktopProcessId));
+        if (resume is null) {
             throw new InvalidOperationException("Time Gates could not prepare to restart after updating.");
         }
     }

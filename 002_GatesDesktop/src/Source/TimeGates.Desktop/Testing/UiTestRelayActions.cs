@@ -16,7 +16,7 @@ namespace Gates.Desktop.Testing;
 
 internal static class UiTestRelayActions
 {
-    private const int MaximumImageBytes = 900_000;
+    private const int MaximumImageBytes = 700_000;
     private const int MaximumText = 20_000;
 
     public static async Task<Dictionary<string, object?>> ExecuteAsync(
