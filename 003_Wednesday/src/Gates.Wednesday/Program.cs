@@ -4,8 +4,8 @@ namespace Gates.Wednesday;
 
 internal static class Program {
     private static async Task<int> Main() {
-        using Mutex single = new(true, @"Local\TempoWednesday", out bool ac);
-        if (!ac) return 0;
+        using Mutex single = new(true, @"Local\TempoWednesday", out bool createdNew);
+        if (!createdNew) return 0;
         using EventWaitHandle updateRequest = new(false, EventResetMode.ManualReset, UpdateCoordinator.RequestEventName);
         try {
             await DesktopSupervisor.RunAsync(
