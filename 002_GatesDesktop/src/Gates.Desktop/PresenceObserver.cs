@@ -38,7 +38,7 @@ public static class PresenceObserver
         });
         _window.AddHook(WindowMessage);
         Guid setting = ConsoleDisplayState;
-        RegisterPowerSettingNotification(_window.Handle, ref setting, 0);
+        RegisterPowerSettingNotification(_window.Handle, ref setting, DeviceNotifyWindowHandle);
     }
 
     public static bool IsAway() => UserPresence.IsAway(_locked, _screenOff);
