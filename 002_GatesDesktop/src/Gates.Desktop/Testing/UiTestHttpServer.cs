@@ -306,7 +306,7 @@ public sealed class UiTestHttpServer : IAsyncDisposable
                 EnsureNoLinks(requestPath);
                 if (File.Exists(requestPath))
                 {
-                    var existing = await ReadFileAsync(requestPath, 65_536, token)
+                    var existing = await ReadFileAsync(requestPath, RequestParser.MaximumBytes, token)
                         .ConfigureAwait(false);
                     if (!existing.AsSpan().SequenceEqual(request.Body))
                     {
@@ -564,7 +564,7 @@ public sealed class UiTestHttpServer : IAsyncDisposable
             throw new UiHttpException(411, "POST requests require Content-Length.");
         }
 
-        if (length > 65_536)
+        if (length > RequestParser.MaximumBytes)
         {
             throw new UiHttpException(413, "Request body exceeds 64 KB.");
         }
