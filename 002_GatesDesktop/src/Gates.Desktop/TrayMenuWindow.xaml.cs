@@ -147,11 +147,11 @@ public partial class TrayMenuWindow : Window
         // the same order, the same primary button — decided by the shared policy.
         // Rebuilding on every refresh would answer a misplaced-click with a blank
         // menu, so the rows change only when a chore itself does.
-        var choChoreState = System.Text.Json.JsonSerializer.Serialize(
+        var choresKey = System.Text.Json.JsonSerializer.Serialize(
             new { snapshot.Chores, timeZone, snapshot.PhotoDeviceName, minute = serverTime.ToUnixTimeSeconds() / 60 });
-        if (!_checkingChore && _choresKey != choChoreState)
+        if (!_checkingChore && _choresKey != choresKey)
         {
-            _choresKey = choChoreState;
+            _choresKey = choresKey;
             ChoreRows.Children.Clear();
             var sections = DashboardChores.For(snapshot.Chores, serverTime);
             var rows = sections.FromLastNight.Concat(sections.DueNow).Concat(
