@@ -243,10 +243,10 @@ public partial class TrayMenuWindow : Window
             new Point(0, screen.Height)).Y - 16);
         Show();
         UpdateLayout();
-        var dipToDevice = target()?.TransformFromDevice ?? Matrix.Identity;
-        var anchor = dipToDevice.Transform(new Point(screenX, screenY));
-        var work = dipToDevice.Transform(new Point(screen.Left, screen.Top));
-        var workRight = dipToDevice.Transform(new Point(screen.Right, screen.Bottom));
+        var landedDeviceToDip = target()?.TransformFromDevice ?? Matrix.Identity;
+        var anchor = landedDeviceToDip.Transform(new Point(screenX, screenY));
+        var work = landedDeviceToDip.Transform(new Point(screen.Left, screen.Top));
+        var workRight = landedDeviceToDip.Transform(new Point(screen.Right, screen.Bottom));
         var width = ActualWidth > 0 ? ActualWidth : Width;
         var height = ActualHeight > 0 ? ActualHeight : 0;
         Left = Math.Clamp(anchor.X - width, work.X, Math.Max(work.X, workRight.X - width));
