@@ -15,7 +15,7 @@ public static class DashboardChores
     {
         ChoreOccurrence[] outstanding = chores.Where(chore => chore.IsOutstanding).ToArray();
 
-        ChoreOccurrence[] add = outstanding
+        ChoreOccurrence[] fromLastNight = outstanding
             .Where(chore => chore.FromLastNight)
             .OrderBy(chore => chore.OverdueSince ?? chore.DueAt)
             .ToArray();
@@ -32,7 +32,7 @@ public static class DashboardChores
             .ToArray();
 
         // Always keep at least one, and two when nothing else is pending and the layout is not tight.
-        int maximum = add.Length + dueNow.Length == 0 && !tight
+        int maximum = fromLastNight.Length + dueNow.Length == 0 && !tight
             ? LaterRoomWhenClear
             : LaterRoomBesideDue;
 
@@ -43,7 +43,7 @@ public static class DashboardChores
             .ToArray();
 
         return new ChoreSections(
-            add,
+            fromLastNight,
             dueNow,
             visibleLater,
             later.Length - visibleLater.Length,
