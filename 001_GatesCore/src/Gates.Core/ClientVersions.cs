@@ -70,6 +70,6 @@ public sealed record ClientVersions(ulong Minimum, ulong Recommended, ulong Avai
                 out var stringified
             )
             ? stringified
-            : (ulong)0;
+            : 0;
     }
 }

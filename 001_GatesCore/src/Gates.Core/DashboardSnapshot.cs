@@ -142,7 +142,7 @@ public sealed record DashboardSnapshot(
     public DashboardSnapshot At(DateTimeOffset now)
     {
         var window = Policy.ActiveWindow(now);
-        var usage = window is not null && window.DateKey != DateKey ? (IReadOnlyDictionary<string, int>)new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) : MinutesUsedToday;
+        var usage = window is not null && window.DateKey != DateKey ? new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) : MinutesUsedToday;
         return this with { ServerTime = now, Current = Current with { Window = window, MinutesUsedToday = usage, SnoozeWeek = Current.SnoozeWeek?.At(now, Policy), ActualTaskHolds = TaskHeldGroups(now) } };
     }
 
