@@ -31,8 +31,7 @@ public static class ChoreGate
         {
             return snapshot.OverdueChores(snapshot.ServerTime).FirstOrDefault(chore => chore.Holds.Count > 0);
         }
-        var gate = snapshot.Current.Window;
-        if (gate is { PolicyGateReason: GateReason.Chores, UnderlyingPostures: null })
+        if (snapshot.Current.Window is { PolicyGateReason: GateReason.Chores, UnderlyingPostures: null })
         {
             return null;
         }

@@ -15,7 +15,7 @@ public static class CompiledPolicyParser
     public static CompiledPolicy Parse(JsonElement root)
     {
         var ladder = root.GetProperty("ladder");
-        var policy = new CompiledPolicy(
+        return new CompiledPolicy(
             Required(root, "version"),
             Required(root, "kidID"),
             Required(root, "deviceID"),
@@ -79,7 +79,6 @@ public static class CompiledPolicyParser
                     .ToDictionary(item => item.Name, item => item.Value.GetString()!, StringComparer.OrdinalIgnoreCase)
                 : new Dictionary<string, string>()
         };
-        return policy;
     }
 
     private static IReadOnlyDictionary<string, IReadOnlyDictionary<string, DayLimit>> ParseDayLimits(
