@@ -1349,9 +1349,9 @@ public static class GatesCopy
         public static string Sentence(DashboardSnapshot snapshot, int start)
         {
             if (ReminderPlan.PreviewChore(snapshot, start) is not { } preview) return Rhythm(start, false);
-            var holds = ReminderPlan.Holds(preview.Item1, snapshot.Policy);
+            var holds = ReminderPlan.Holds(preview.Chore, snapshot.Policy);
             var rhythm = Rhythm(start, holds);
-            var sentence = Preview(preview.Item1.Title, preview.Item2, start, holds, snapshot.Policy.TimeZoneIdentifier, preview.Item3);
+            var sentence = Preview(preview.Chore.Title, preview.DueAt, start, holds, snapshot.Policy.TimeZoneIdentifier, preview.Tomorrow);
             return sentence is null ? rhythm : rhythm + " " + sentence;
         }
 
