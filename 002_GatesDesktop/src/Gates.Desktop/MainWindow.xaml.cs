@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     BorderAppearance _borderAppearance = BorderAppearance.Default;
     readonly WarningAudio _warningAudio = new();
     WarningAudioSettings _warningAudioSettings = WarningAudioSettings.Default;
-    int _firstRunStart = 60;
+    int _firstRunStart = ReminderPlan.DefaultStart;
 
     public MainWindow()
     {
