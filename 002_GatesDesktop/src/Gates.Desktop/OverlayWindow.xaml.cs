@@ -148,7 +148,6 @@ public partial class OverlayWindow : Window
         var window = snapshot?.Current.Window;
         var zone = window is null ? null : GatesCopy.ZoneName(window);
         var timeZone = snapshot?.Policy.TimeZoneIdentifier;
-        var hasDecision = decision is not null;
         var chores = decision?.Reason == GateReason.Chores;
         var checklist = chores && decision!.Scope == "device";
         _deviceGate = decision?.Scope == "device";
