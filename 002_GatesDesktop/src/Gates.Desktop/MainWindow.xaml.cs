@@ -381,9 +381,9 @@ public partial class MainWindow : Window
     {
         _protectionMode = response.ProtectionMode;
         TestingButton.Visibility = response.ProtectionMode == ProtectionMode.ResetRequired ? Visibility.Collapsed : Visibility.Visible;
-        bool on = response.ProtectionMode == ProtectionMode.TestingDisabled;
-        TestingButton.Content = on ? GatesCopy.PcTurnOnNow : GatesCopy.PcControl;
-        TestingButton.ToolTip = on ? null : GatesCopy.PcControlHint;
+        bool off = response.ProtectionMode == ProtectionMode.TestingDisabled;
+        TestingButton.Content = off ? GatesCopy.PcTurnOnNow : GatesCopy.PcControl;
+        TestingButton.ToolTip = off ? null : GatesCopy.PcControlHint;
     }
 
     void RenderPairing(PairingDisplay? pairing, string? qrCode)
