@@ -301,7 +301,7 @@ public partial class MainWindow : Window
 
     void RenderUpdate(WindowsUpdateNotice? update, DateTimeOffset now)
     {
-        (string label, bool enabled, bool check) row = GatesCopy.UpdateRow(update, _response?.UpdateCheck, now);
+        (string label, bool enabled, bool install) row = GatesCopy.UpdateRow(update, _response?.UpdateCheck, now);
         CheckUpdatesLink.Content = row.label;
         CheckUpdatesLink.IsEnabled = row.enabled;
         BuildText.Text = GatesCopy.VersionLine(BuildIdentity.Version, BuildIdentity.BuildID) + GatesCopy.RecommendedSuffix(_response?.ClientUpdate, update);
