@@ -122,8 +122,8 @@ public partial class MainWindow : Window
         choices.AddRange(ReminderPlan.Starts.Select(start => (int?)start));
         foreach (var start in choices)
         {
-            var label = start is { } id
-                ? GatesCopy.Plan.Choice(id)
+            var label = start is { } minutes
+                ? GatesCopy.Plan.Choice(minutes)
                 : GatesCopy.Plan.SameAsOthers(home.StartMinutes);
             var row = new RadioButton
             {
