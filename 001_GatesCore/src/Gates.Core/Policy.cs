@@ -132,8 +132,8 @@ public static class PolicyEvaluator
     {
         GateDecision Closed(GateReason reason, string scope, bool canSnooze)
         {
-            var bbu = policy is null ? null : UnlockTime.Next(policy, cluster, now, status.MinutesUsedToday);
-            return new(reason, scope, canSnooze, bbu is { State: UnlockState.OpensAt } ? bbu.At : null) { Opening = bbu };
+            var opening = policy is null ? null : UnlockTime.Next(policy, cluster, now, status.MinutesUsedToday);
+            return new(reason, scope, canSnooze, opening is { State: UnlockState.OpensAt } ? opening.At : null) { Opening = opening };
         }
 
         if (safetyReleaseUntil is { } held && held > now)
