@@ -28,7 +28,7 @@ public static class UnlockTime
         var key = DateKey(now, policy.TimeZoneIdentifier);
         foreach (var window in policy.Windows.Where(window => window.End > now).OrderBy(window => window.Start))
         {
-            if (window.DeviceLocked || !window.Postures.TryGetValue(cluster, out var pc) || !pc.IsOpen) continue;
+            if (window.DeviceLocked || !window.Postures.TryGetValue(cluster, out var posture) || !posture.IsOpen) continue;
             var left = policy.EffectiveMinutesLeft(window, cluster, window.DateKey == key ? usedToday : null);
             if (left == 0) continue;
             return window.Start <= now
