@@ -87,20 +87,20 @@ public static class StatusBands
         var open = window.Postures
             .Where(item => item.Value.IsOpen && !AppGroups.IsAlwaysOpen(item.Key) && !AppGroups.IsAlwaysShut(item.Key) && !Groups.IsRetired(item.Key))
             .OrderBy(item => Order(item.Key)).ToArray();
-        var open2 = open.Where(item => item.Value.IsCounted).Select(item => item.Key).ToArray();
-        var closed = open.Select(item => item.Key).Except(open2).ToArray();
+        var counted = open.Where(item => item.Value.IsCounted).Select(item => item.Key).ToArray();
+        var uncounted = open.Select(item => item.Key).Except(counted).ToArray();
 
         var notice = WarningLadder.ScheduledNoticeAt(snapshot.Policy, snapshot.Current, mode);
         var counting = notice is { } noticeAt && at >= noticeAt;
-        var next2 = snapshot.Policy.NextDisplayWindow(at);
+        var nextDisplay = snapshot.Policy.NextDisplayWindow(at);
         var tone = window.DeviceLocked || open.Length == 0 ? BandTone.Held : counting ? BandTone.Counting : BandTone.Open;
         var eyebrow = tone == BandTone.Counting ? GatesCopy.ZoneCountingEyebrow(displayZone) : tone == BandTone.Held ? GatesCopy.ClosedEyebrow(displayZone) : GatesCopy.ZoneOpenEyebrow(displayZone);
-        var bandBody = window.DeviceLocked ? Words("copy.whatIsOpenLocked") : GatesCopy.OpenAndBudget(closed, open2);
+        var bandBody = window.DeviceLocked ? Words("copy.whatIsOpenLocked") : GatesCopy.OpenAndBudget(uncounted, counted);
 
         return new StatusBand(tone, eyebrow, bandBody)
         {
             Count = display is null ? null : Count(displayLeft),
-            CountCaption = counting && next2 is { } nextWindow
+            CountCaption = counting && nextDisplay is { } nextWindow
                 ? GatesCopy.LeftInZoneBefore(displayZone, GatesCopy.ZoneName(nextWindow), PolicyTime.Clock(nextWindow.Start, timeZone))
                 : GatesCopy.LeftInZone(displayZone, notice is { } at2 ? PolicyTime.Clock(at2, timeZone) : null),
         };
