@@ -131,14 +131,14 @@ public sealed class GroupWire
                         json[Video] = legacyGroup;
                 }
             }
-            if (json["windows"] is JsonArray posture && (json["limitPools"] is JsonObject
-                    || posture.Any(window => window?["postures"] is JsonObject)))
+            if (json["windows"] is JsonArray windows && (json["limitPools"] is JsonObject
+                    || windows.Any(window => window?["postures"] is JsonObject)))
             {
                 var pools = json["limitPools"] as JsonObject ?? new JsonObject();
                 // The combined group's pool, or its default pool.
-                var social = Text(pools[LegacyGroup]) ?? Groups.LimitPool(LegacyGroup);
+                var pool = Text(pools[LegacyGroup]) ?? Groups.LimitPool(LegacyGroup);
                 pools.Remove(LegacyGroup);
-                var joined = social == LegacyGroup ? Video : social;
+                var joined = pool == LegacyGroup ? Video : pool;
                 foreach (var match in pools.Where(pair => Text(pair.Value) == LegacyGroup).Select(pair => pair.Key).ToList())
                     pools[match] = Video;
                 if (!pools.ContainsKey(Video)) pools[Video] = joined;
@@ -321,7 +321,7 @@ public sealed class GroupWire
             {
                 var posture = windows.OfType<JsonObject>().SelectMany(window =>
                     (window["postures"] as JsonObject)?.Select(pair => pair.Key) ?? Array.Empty<string>()).ToList();
-                if (json["limitPools"] is JsonObject extra) posture.AddRange(extra.Select(pair => pair.Key));
+                if (json["limitPools"] is JsonObject pools) posture.AddRange(pools.Select(pair => pair.Key));
                 if (KindFrom(posture) is { } served && policy is not GroupServerKind.Split) policy = served;
             }
             if (json["groupRoles"] != null && vocabulary is null
