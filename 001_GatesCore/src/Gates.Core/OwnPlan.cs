@@ -54,8 +54,8 @@ public static class OwnPlanRules
         {
             throw new ArgumentOutOfRangeException(nameof(minutes));
         }
-        DateTimeOffset ticks = new(now.Ticks - (now.Ticks % TimeSpan.TicksPerMinute), now.Offset);
-        DateTimeOffset until = ticks.AddMinutes(minutes);
+        DateTimeOffset minuteStart = new(now.Ticks - (now.Ticks % TimeSpan.TicksPerMinute), now.Offset);
+        DateTimeOffset until = minuteStart.AddMinutes(minutes);
         choices.KeptGoingUntil[window.Key] = until;
         return until;
     }
