@@ -101,7 +101,7 @@ public sealed record NotifyParentAsk(
         }
 
         bool named = exe is { Length: > 0 };
-        NotifyParentAsk cleaned = this with
+        return this with
         {
             Reasons = Enum.GetValues<NotifyReason>()
                 .Where(reason => Reasons.Contains(reason) && (named || reason != NotifyReason.WrongGroup))
@@ -114,7 +114,6 @@ public sealed record NotifyParentAsk(
             AppExe = named ? exe : null,
             Cluster = cluster,
         };
-        return cleaned;
     }
 
     /// <summary>This ask as it will be written into the queue.</summary>
