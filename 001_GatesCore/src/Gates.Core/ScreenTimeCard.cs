@@ -19,14 +19,14 @@ public static class ScreenTimeCard
 
         List<(string Name, string Amount)> rows =
             [
-                ((string?)thisDevice?.Name is { Length: > 0 } ? thisDevice!.Name : GatesCopy.ScreenTimePc,
+                (thisDevice?.Name is { Length: > 0 } ? thisDevice!.Name : GatesCopy.ScreenTimePc,
                  GatesCopy.ScreenTimeAmount(thisMinutes)),
             ];
         if (todayReport)
         {
             rows.AddRange(report!.Devices
                 .Where(device => !device.ThisDevice && device.Name.Length > 0)
-                .Select(device => ((string)device.Name, GatesCopy.ScreenTimeAmount(device.Minutes))));
+                .Select(device => (device.Name, GatesCopy.ScreenTimeAmount(device.Minutes))));
         }
 
         return rows;
