@@ -45,8 +45,8 @@ public sealed record ScreenTimeTotals(
         foreach (JsonElement member in root.GetProperty("devices").EnumerateArray())
         {
             string id = member.GetProperty("id").GetString() ?? "";
-            string[] deviceIds = member.TryGetProperty("deviceIDs", out JsonElement members)
-                ? members.EnumerateArray().Select(item => item.GetString()!).ToArray()
+            string[] deviceIds = member.TryGetProperty("deviceIDs", out JsonElement ids)
+                ? ids.EnumerateArray().Select(item => item.GetString()!).ToArray()
                 : [id];
             devices.Add(new ScreenTimeDevice(
                 member.TryGetProperty("name", out JsonElement name) ? name.GetString() ?? "" : "",
