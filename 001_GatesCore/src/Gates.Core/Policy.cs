@@ -136,7 +136,7 @@ public static class PolicyEvaluator
             return new(reason, scope, canSnooze, opening is { State: UnlockState.OpensAt } ? opening.At : null) { Opening = opening };
         }
 
-        if (safetyReleaseUntil is { } held && held > now)
+        if (safetyReleaseUntil is { } released && released > now)
         {
             return GateDecision.Open;
         }
