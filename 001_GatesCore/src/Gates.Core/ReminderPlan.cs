@@ -3,16 +3,16 @@ using System.Text.Json;
 namespace Gates.Core;
 
 /// <summary>
-/// How far ahead of a jam we remind the household — and whether that applies at all for a given jam.
-/// <c>startMinutes</c> is the one global default the parent sets in the app. Each jam inherits it
+/// How far ahead of a chore we remind the household — and whether that applies at all for a given chore.
+/// <c>startMinutes</c> is the one global default the parent sets in the app. Each chore inherits it
 /// until it chooses its own; <c>chosen</c> records that the household has answered, so the app does
 /// not ask again.
 /// </summary>
 /// <remarks>
-/// A per-jam value lives in <see cref="Chores"/> and wins over the default. A missing key simply
-/// means this jam has never been set apart and follows <see cref="StartMinutes"/>; an invalid value
+/// A per-chore value lives in <see cref="Chores"/> and wins over the default. A missing key simply
+/// means this chore has never been set apart and follows <see cref="StartMinutes"/>; an invalid value
 /// in <c>chores</c> is ignored rather than rejected, so one bad key never costs the rest. Zero is a
-/// legal head and means no reminders for that jam.
+/// legal head and means no reminders for that chore.
 /// </remarks>
 public sealed record ReminderPlan(
     int StartMinutes,
@@ -23,13 +23,13 @@ public sealed record ReminderPlan(
     /// <summary>A fresh household: first reminder an hour out, and the app has not chosen yet.</summary>
     public static ReminderPlan Default { get; } = new(DefaultStart, new Dictionary<string, int>(), false, null);
 
-    /// <summary>Default for a fresh household, in minutes before a jam.</summary>
+    /// <summary>Default for a fresh household, in minutes before a chore.</summary>
     public const int DefaultStart = 60;
 
-    /// <summary>The ladder runs down to this. The jam itself is the last reminder, not a step.</summary>
+    /// <summary>The ladder runs down to this. The chore itself is the last reminder, not a step.</summary>
     public const int LadderLeadMinutes = 15;
 
-    /// <summary>What the app may set <c>startMinutes</c> or a jam's head to: two hours, an hour, half an hour, a quarter, or not at all.</summary>
+    /// <summary>What the app may set <c>startMinutes</c> or a chore's head to: two hours, an hour, half an hour, a quarter, or not at all.</summary>
     public static IReadOnlyList<int> Starts { get; } = [120, DefaultStart, 30, LadderLeadMinutes, 0];
 
     /// <summary>The reminder rungs, from two hours down to the ladder lead.</summary>
@@ -37,17 +37,17 @@ public sealed record ReminderPlan(
 
     public static bool IsStart(int minutes) => Starts.Contains(minutes);
 
-    /// <summary>The head in force for a jam: its own choice if it has one, else the household default.</summary>
+    /// <summary>The head in force for a chore: its own choice if it has one, else the household default.</summary>
     public int StartFor(string choreId) =>
         Chores.TryGetValue(choreId, out var minutes) && IsStart(minutes)
             ? minutes
             : StartMinutes;
 
-    /// <summary>Whether this jam has somebody's own answer rather than riding the default.</summary>
+    /// <summary>Whether this chore has somebody's own answer rather than riding the default.</summary>
     public bool HasOwnStart(string choreId) => Chores.ContainsKey(choreId);
 
     /// <summary>
-    /// Sets or clears one jam's own answer. A valid minute count wins; <c>null</c> (or a value the
+    /// Sets or clears one chore's own answer. A valid minute count wins; <c>null</c> (or a value the
     /// app does not ask for) drops it back to following the default.
     /// </summary>
     public ReminderPlan WithChore(string choreId, int? minutes)
@@ -60,7 +60,7 @@ public sealed record ReminderPlan(
     }
 
     /// <summary>
-    /// Moves the household default to <paramref name="minutes"/> if it is a valid head. Jams with
+    /// Moves the household default to <paramref name="minutes"/> if it is a valid head. Chores with
     /// their own answer keep it.
     /// </summary>
     public ReminderPlan WithUsual(int minutes)
@@ -69,8 +69,8 @@ public sealed record ReminderPlan(
     }
 
     /// <summary>
-    /// The rungs actually used for this jam: those at or below its head, and above the ladder lead
-    /// when the jam holds. An invalid or zero head gives none.
+    /// The rungs actually used for this chore: those at or below its head, and above the ladder lead
+    /// when the chore holds. An invalid or zero head gives none.
     /// </summary>
     public static IReadOnlyList<int> StepsFor(int start, bool holds)
     {
@@ -82,14 +82,14 @@ public sealed record ReminderPlan(
             .ToArray();
     }
 
-    /// <summary>When each reminder will go out, given the jam's exact close.</summary>
+    /// <summary>When each reminder will go out, given the chore's exact close.</summary>
     public static IReadOnlyList<DateTimeOffset> Times(int start, DateTimeOffset dueAt, bool holds) =>
         StepsFor(start, holds)
             .Select(minutes => dueAt.AddMinutes(-minutes))
             .ToArray();
 
     /// <summary>
-    /// Whether the hold ladder runs for <paramref name="chore"/>: only when the jam has holds, and
+    /// Whether the hold ladder runs for <paramref name="chore"/>: only when the chore has holds, and
     /// never under "Don't block bedtime".
     /// </summary>
     public static bool Holds(ChoreOccurrence chore, CompiledPolicy policy) =>
@@ -136,7 +136,7 @@ public sealed record ReminderPlan(
 
     /// <summary>
     /// Whether the app should still ask: a plan exists and has not been chosen, no photo devices
-    /// are set up, and there are jams.
+    /// are set up, and there are chores.
     /// </summary>
     public static bool AsksHere(DashboardSnapshot snapshot) =>
         snapshot.ReminderPlan is { } plan &&
@@ -145,9 +145,9 @@ public sealed record ReminderPlan(
         snapshot.Chores.Count > 0;
 
     /// <summary>
-    /// A representative jam at a given head: the next one still ahead of its own first reminder,
-    /// else the next jam's occurrence tomorrow. Used where no one jam should be a special case —
-    /// which rung a screen leads with, and what a card shows of one clock. Null with no jams.
+    /// A representative chore at a given head: the next one still ahead of its own first reminder,
+    /// else the next chore's occurrence tomorrow. Used where no one chore should be a special case —
+    /// which rung a screen leads with, and what a card shows of one clock. Null with no chores.
     /// </summary>
     public static (ChoreOccurrence Chore, DateTimeOffset DueAt, bool Tomorrow)? PreviewChore(
         DashboardSnapshot snapshot,
