@@ -7,7 +7,7 @@ namespace Gates.Core;
 /// <summary>
 /// What the countdown's border is drawn as — a pure choice, decided apart from any
 /// drawing (<c>CountdownBorder</c>), so what each look means can be checked without a
-/// screen or a monitor to hand (Law 1): which look is the rainbow, which animates, which
+/// screen or a monitor to hand: which look is the rainbow, which animates, which
 /// colour each fixed look is wearing, and how the whole lot is written down between runs.
 /// </summary>
 public sealed record BorderAppearance(
@@ -32,8 +32,8 @@ public sealed record BorderAppearance(
     /// <summary>
     /// Whether the rainbow is moving right now: the rainbow only, the switch on (it is on
     /// by default and can be turned off), and never once the run is over — nothing keeps
-    /// moving then, so the hours spent watching after the victory screen cost nothing
-    /// (Law 10). A run that has not started is frozen too: a rainbow is not a timer.
+    /// moving then, so the hours spent watching after the victory screen cost nothing.
+    /// A run that has not started is frozen too: a rainbow is not a timer.
     /// </summary>
     public bool Animates(int? secondsRemaining) =>
         IsRainbow && AnimateRainbow
@@ -48,7 +48,7 @@ public sealed record BorderAppearance(
 
     /// <summary>
     /// The hue of each fixed look, written as its <c>#RRGGBB</c> colour, so the picker's
-    /// choices and what the window is actually drawn in cannot drift apart (Law 8).
+    /// choices and what the window is actually drawn in cannot drift apart.
     /// </summary>
     public static string? Hex(BorderLook look) => look switch
     {
@@ -82,7 +82,7 @@ public sealed record BorderAppearance(
     /// brightness and full saturation: a wash that darkened or greyed at one
     /// stretch of wheel would not be the rainbow, it would be stripes of two rainbows.
     /// Both rainbows read from this, so the strip and everything around it cannot drift
-    /// apart (Law 5).
+    /// apart.
     /// </summary>
     public static (byte R, byte G, byte B) Hue(double turn)
     {
