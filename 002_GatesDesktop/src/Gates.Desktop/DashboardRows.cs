@@ -277,11 +277,11 @@ internal static class DashboardRows
     private static UIElement Links(ChoreOccurrence chore, DashboardSnapshot snapshot, ChoreRowActions actions, Thickness margin, bool withSaid)
     {
         WrapPanel panel = new() { Margin = margin };
-        if (chore.Commitment is { } caughtUp && withSaid)
+        if (chore.Commitment is { } said && withSaid)
         {
             panel.Children.Add(new TextBlock
             {
-                Text = GatesCopy.SaidWhen(caughtUp), FontSize = 13.5, Foreground = Paint("Teal"),
+                Text = GatesCopy.SaidWhen(said), FontSize = 13.5, Foreground = Paint("Teal"),
                 Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center,
             });
         }
