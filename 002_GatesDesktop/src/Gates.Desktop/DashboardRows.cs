@@ -226,11 +226,11 @@ internal static class DashboardRows
         {
             return null;
         }
-        Button b = new() { Style = Style("WinSubtleButton"), Content = GatesCopy.SendTask.Remove,
+        Button button = new() { Style = Style("WinSubtleButton"), Content = GatesCopy.SendTask.Remove,
             Padding = new Thickness(8, 0, 8, 0), Margin = margin };
-        AutomationProperties.SetName(b, GatesCopy.SendTask.Remove + ": " + chore.Title);
-        b.Click += async (_, _) => await remove(chore.Id, b);
-        return b;
+        AutomationProperties.SetName(button, GatesCopy.SendTask.Remove + ": " + chore.Title);
+        button.Click += async (_, _) => await remove(chore.Id, button);
+        return button;
     }
 
     // A chore that must be photographed gets a quiet pill naming the device, and no button.
