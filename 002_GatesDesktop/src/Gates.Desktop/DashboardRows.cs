@@ -236,7 +236,7 @@ internal static class DashboardRows
     // A chore that must be photographed gets a quiet pill naming the device, and no button.
     public static UIElement PhotoPill(string device)
     {
-        Border borderPill = new()
+        return new Border
         {
             Background = Paint("Soft"),
             CornerRadius = new CornerRadius(8),
@@ -246,7 +246,6 @@ internal static class DashboardRows
             VerticalAlignment = VerticalAlignment.Center,
             Child = IconText("TabletIcon", GatesCopy.NoCamera(device), "Muted", 16, 13, "Ink", 8),
         };
-        return borderPill;
     }
 
     // See example: the photo the grown-up chose to show.
