@@ -69,10 +69,10 @@ static class ChoreRows {
             Foreground = Paint(theme.Muted),
             TextWrapping = TextWrapping.Wrap
         });
-        if (chore is not null && chore.IsOutstanding && chore.Commitment is { } c)
+        if (chore is not null && chore.IsOutstanding && chore.Commitment is { } said)
             content.Children.Add(new TextBlock
             {
-                Text = GatesCopy.SaidWhen(c),
+                Text = GatesCopy.SaidWhen(said),
                 FontSize = 12 * scale,
                 Margin = new Thickness(0, 2, 0, 0),
                 Foreground = Paint(theme.Teal),
