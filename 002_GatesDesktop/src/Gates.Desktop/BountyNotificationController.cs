@@ -13,10 +13,10 @@ internal sealed class BountyNotificationController
     private readonly string _path;
     private Dictionary<string, DateTimeOffset> _receipts = new(StringComparer.Ordinal);
 
-    public BountyNotificationController(NotifyIcon tray, string receipts = "bounty-receipts.json")
+    public BountyNotificationController(NotifyIcon tray, string fileName = "bounty-receipts.json")
     {
         _tray = tray;
-        _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gates", receipts);
+        _path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Gates", fileName);
         Load();
     }
 
