@@ -93,12 +93,12 @@ public sealed class IndicatorController(
 
     private const uint NoSize = 1;
     private const uint NoMove = 2;
-    private const uint NoActivate = 16;
+    private const uint NoActivate = 0x10;
     private const int GwlExStyle = -20;
-    private const long WsExTransparent = 32;
-    private const long WsExToolWindow = 128;
-    private const long WsExLayered = 524288;
-    private const long WsExNoActivate = 134217728;
+    private const long WsExTransparent = 0x20;
+    private const long WsExToolWindow = 0x80;
+    private const long WsExLayered = 0x80000;
+    private const long WsExNoActivate = 0x8000000;
 
     private static readonly TimeSpan ApprovedShownFor = TimeSpan.FromMinutes(2);
     private static readonly TimeSpan ChoreReminderHideFor = TimeSpan.FromMinutes(30);
