@@ -427,10 +427,9 @@ public sealed class IndicatorController(
         _hideTimer.Content = GatesCopy.HideTimer;
 
         _pillIdentity = countdown.Identity;
-        var minutesTotal = WarningLadder.Minutes[0];
         _pillView = new PillView(
             _count.Text,
-            Math.Max(0, closeSeconds) / (minutesTotal * 60d),
+            Math.Max(0, closeSeconds) / (firstStep * 60d),
             false,
             closeSeconds <= 120,
             closeSeconds,
