@@ -258,8 +258,7 @@ public sealed class IndicatorController(
 
         EnsureWindows();
         ShowWarningLayout();
-        var tint = approved ? "Teal" : "Amber";
-        SetTint(tint);
+        SetTint(approved ? "Teal" : "Amber");
         _eyebrow.Text = zone == null
             ? GatesCopy.CountingWord
             : choreCountdown != null
