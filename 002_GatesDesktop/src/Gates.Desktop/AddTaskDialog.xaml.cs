@@ -72,8 +72,7 @@ public partial class AddTaskDialog : Window
         if (TitleBox.Text.Trim().Length == 0) return;
         AddButton.IsEnabled = false;
         ErrorText.Visibility = Visibility.Collapsed;
-        var now = DateTimeOffset.UtcNow;
-        var stamp = now.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
+        var stamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
         var error = await _submit(SendTask.Request(TitleBox.Text, _due, _now, _timeZone, stamp));
         if (error is null)
         {
