@@ -351,10 +351,10 @@ public sealed class IndicatorController(
                   : string.Join(", ", chorePlanCountdown.Chores.Select(chore => chore.Title)) + " · ")
               + GatesCopy.TileHoldsAt(chorePlanCountdown.Groups, boundaryLocal)
             : remindersOnly ? GatesCopy.TileRemindersChange(boundaryLocal)
-            : zone is not { } why ? ""
+            : zone is not { } currentZone ? ""
             : GatesCopy.TilePostureCloses(
-                GatesCopy.ZoneName(why), cluster,
-                GatesCopy.Posture(why.Postures.GetValueOrDefault(cluster) ?? Posture.Shut),
+                GatesCopy.ZoneName(currentZone), cluster,
+                GatesCopy.Posture(currentZone.Postures.GetValueOrDefault(cluster) ?? Posture.Shut),
                 boundaryLocal);
         _choreTile = choreCountdown != null;
         _hideTimer.Content = _choreTile ? GatesCopy.HideForHalfHour : GatesCopy.HideTimer;
